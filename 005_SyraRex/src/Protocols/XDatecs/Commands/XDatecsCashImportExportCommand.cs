@@ -1,0 +1,44 @@
+using System.Globalization;
+using SyraRex.lib;
+using SyraRex.lib.Utils;
+using Newtonsoft.Json;
+
+namespace SyraRex.Protocols.XDatecs.Commands
+{
+	public class XDatecsCashImportExportCommand : XDatecsCommand
+	{
+		private double? amount;
+
+		public XDatecsCashImportExportCommand(XDatecsProtocol protocol, double? amount = null) : base(protocol)
+		{
+			this.amount = amount;
+		}
+
+		public override string Name => "xdatecs-import-export";
+
+		/// <summary>
+		/// A negative amount is sent as direction "1" with its absolute value, so -20 becomes
+		/// "1\t20.00\t". Any other amount, null included, keeps direction "0".
+		/// </summary>
+		public override string GetData()
+		{
+			string direction = "0";
+			if (amount < 0)
+			{
+				direction = "1";
+				// This rewrites the field itself, so a second call sends the positive amount with
+				// direction "0".
+				amount *= -1;
+			}
+			// A null amount leaves the amount field empty, and only the direction is sent.
+			var formattedAmount = amount != null ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", amount) : "";
+			var serialized = direction + "\t" + formattedAmount + "\t";
+			return serialized;
+		}
+
+		public override byte GetCode()
+		{
+			return 0x46;
+		}
+	}
+}

@@ -1,0 +1,75 @@
+using System.Collections.Generic;
+using System.Text;
+using SyraRex.lib;
+using SyraRex.lib.Utils;
+using Newtonsoft.Json;
+
+namespace SyraRex.Protocols.XDatecs.Commands
+{
+	public class XDatecsDiagnosticsCommand: XDatecsCommand
+	{
+		public XDatecsDiagnosticsCommand(XDatecsProtocol protocol) : base(protocol)
+		{
+			// Status is not checked, and ShouldFail returns false, so a diagnostics reply with
+			// error bits still yields a result.
+			this.ShouldVerifyStatus = false;
+		}
+
+		public override string Name => "xdatecs-diagnostics";
+
+		public XDatecsDiagnostics Result { get; set; }
+
+		protected override bool ShouldFail()
+		{
+			return false;
+		}
+
+		public override byte[] DeserializeResponse(byte[] response)
+		{
+			response = base.DeserializeResponse(response);
+			string errCode = null;
+			int index = 0;
+			// The fields after the name take 49 bytes in total: 4+7+4+4+8+8+8 plus 6 tabs. The 50
+			// also counts the tab that follows the name, so the name takes whatever length is
+			// left.
+			var rawLen = (response.Length - 50);
+			var str1 = System.Text.Encoding.ASCII.GetString(response, index, rawLen);
+			index += rawLen;
+			index++; // skip the tab character
+			var str2 = System.Text.Encoding.ASCII.GetString(response, index, 4);
+			index += 4;
+			index++; // skip the tab character
+			var str3 = System.Text.Encoding.ASCII.GetString(response, index, 7);
+			index += 7;
+			index++; // skip the tab character
+			var str4 = System.Text.Encoding.ASCII.GetString(response, index, 4);
+			index += 4;
+			index++; // skip the tab character
+			var str5 = System.Text.Encoding.ASCII.GetString(response, index, 4);
+			index += 4;
+			index++; // skip the tab character
+			var str6 = System.Text.Encoding.ASCII.GetString(response, index, 8);
+			index += 8;
+			index++; // skip the tab character
+			var str7 = System.Text.Encoding.ASCII.GetString(response, index, 8);
+			index += 8;
+			index++; // skip the tab character
+			var str8 = System.Text.Encoding.ASCII.GetString(response, index, 8);
+			// errCode is always null here. Note that str8 goes to fm and str7 goes to ser,
+			// following the constructor's parameter order.
+			Result = new XDatecsDiagnostics(errCode, str1, str2, str3, str4, str5, str6, str8, str7, System.Text.Encoding.ASCII.GetString(response));
+
+			return response;
+		}
+
+		protected override void GetPublishDataCore(Dictionary<string, object> data)
+		{
+			data["diagnostics"] = Result;
+		}
+
+		public override byte GetCode()
+		{
+			return 0x5A;
+		}
+	}
+}

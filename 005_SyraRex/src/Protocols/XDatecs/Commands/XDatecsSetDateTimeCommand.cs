@@ -1,0 +1,31 @@
+using System;
+using SyraRex.lib;
+using SyraRex.lib.Utils;
+using Newtonsoft.Json;
+
+namespace SyraRex.Protocols.XDatecs.Commands
+{
+	public class XDatecsSetDateTimeCommand : XDatecsCommand
+	{
+		DateTime dateTime;
+
+		public XDatecsSetDateTimeCommand(XDatecsProtocol protocol, DateTime dateTime) : base(protocol)
+		{
+			this.dateTime = dateTime;
+		}
+
+		public override string Name => "xdatecs-set-datetime";
+
+		public override byte GetCode()
+		{
+			return 0x3D;
+		}
+
+		public override string GetData()
+		{
+			// Formatted with the current culture, so the time separator can vary with the host
+			// locale.
+			return dateTime.ToString("dd-MM-yy HH:mm:ss") + "\t";
+		}
+	}
+}
