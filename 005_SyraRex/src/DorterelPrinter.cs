@@ -165,7 +165,7 @@ namespace SyraRex
 		{
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
 			{
-				throw new NotImplementedException("Linux is not yet supported.");
+				return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Dorterel/Print/";
 			}
 			else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 			{

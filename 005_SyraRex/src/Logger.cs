@@ -56,10 +56,9 @@ namespace SyraRex
         /// </summary>
         public static string GetLogDir()
         {
-            // Throws on Linux, so Init and every method that builds a path fail there.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                throw new NotImplementedException("Linux is not yet supported.");
+                return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Dorterel/Print/";
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {

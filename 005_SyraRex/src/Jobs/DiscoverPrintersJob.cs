@@ -21,7 +21,7 @@ namespace SyraRex.Jobs
             result["action"] = this.Action;
             try
             {
-                DorterelPrinter.ReconnectPrinters();
+                DorterelPrinter.ReconnectPrinters().GetAwaiter().GetResult();
                 result["printers"] = DorterelPrinter.currentPrinters;
             }
             catch (Exception ex)

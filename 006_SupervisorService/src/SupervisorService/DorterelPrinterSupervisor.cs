@@ -4,6 +4,7 @@ using SyraRex;
 using Newtonsoft.Json;
 using WampSharp.V2;
 using WampSharp.V2.Client;
+using WampSharp.V2.Core.Contracts;
 using WampSharp.V2.Fluent;
 using WampSharp.V2.Realm;
 
@@ -49,7 +50,8 @@ namespace SupervisorService
             string configPath = "";
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                throw new NotImplementedException("Linux is not yet supported.");
+                // Linux
+                configPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Dorterel/Print/supervisor.cfg";
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {

@@ -85,8 +85,7 @@ namespace SyraRex.Protocols.Datecs
         }
 
         /// <summary>
-        /// These are the flags reported as errors. The fiscal memory read error entry reads byte 4,
-        /// while its constant name says byte 5.
+        /// These are the flags reported as errors.
         /// </summary>
         protected virtual System.Collections.Generic.List<ProtocolStatusInfo> GetErrors()
         {
@@ -102,7 +101,7 @@ namespace SyraRex.Protocols.Datecs
                 new ProtocolStatusInfo { Code = ERROR_2_NO_PAPER,  Text = "ERROR_2_NO_PAPER", ByteIndex = 2 },
                 new ProtocolStatusInfo { Code = ERROR_4_FISCAL_MEMORY_FULL,  Text = "ERROR_4_FISCAL_MEMORY_FULL", ByteIndex = 4 },
                 new ProtocolStatusInfo { Code = ERROR_4_FISCAL_MEMORY_WRITE_ERROR, Text = "ERROR_4_FISCAL_MEMORY_WRITE_ERROR", ByteIndex = 4 },
-                new ProtocolStatusInfo { Code = ERROR_5_FISCAL_MEMORY_READ_ERROR, Text = "ERROR_5_FISCAL_MEMORY_READ_ERROR", ByteIndex = 4 },
+                new ProtocolStatusInfo { Code = ERROR_5_FISCAL_MEMORY_READ_ERROR, Text = "ERROR_5_FISCAL_MEMORY_READ_ERROR", ByteIndex = 5 },
              };
         }
 
@@ -339,7 +338,7 @@ namespace SyraRex.Protocols.Datecs
                 printerInfo.Name = cmd.Result.Name;
                 // Whether a fiscal receipt is open is read from the raw status bytes of the
                 // diagnostics reply.
-                printerInfo.IsFiscalReceiptOpen = this.isByteOn(cmd.RawStatus, ERROR_2_OPEN_FISCAL_RECEIPT);
+                printerInfo.IsFiscalReceiptOpen = this.isByteOn(cmd.RawStatus, 2, ERROR_2_OPEN_FISCAL_RECEIPT);
 
                 this.PrinterInfo = printerInfo;
 
@@ -350,15 +349,11 @@ namespace SyraRex.Protocols.Datecs
         }
 
         /// <summary>
-        /// The byte position is looked up in the status list only. A code found only in the error
-        /// list gives a null entry here, and a code found at several positions uses the first
-        /// match.
+        /// Tells whether all bits of errorCode are set in the status byte at byteIndex.
         /// </summary>
-        public bool isByteOn(byte[] status, byte errorCode)
+        public bool isByteOn(byte[] status, int byteIndex, byte errorCode)
         {
-            var byteCode = GetStatuses().Find(s => s.Code == errorCode);
-
-            byte statusByte = status[byteCode.ByteIndex];
+            byte statusByte = status[byteIndex];
             return (int)(statusByte & errorCode) == (int)errorCode;
         }
 

@@ -315,6 +315,21 @@ namespace SyraRex.Protocols.Tremol
             return command;
         }
 
+        /// <summary>
+        /// Opens a receipt for an old sale, with an empty unique sale number instead of a new one.
+        /// </summary>
+        public override PrinterCommand OpenOldFiscalReceipt(Dictionary<string, object> args)
+        {
+            string operatorId = args["operatorId"].ToString();
+            string operatorPassword = args["operatorPassword"].ToString();
+
+            var command = new TremolOpenFiscalReceiptCommand(this, Int32.Parse(operatorId), operatorPassword, "");
+
+            SendCommand(command);
+
+            return command;
+        }
+
         public override void CancelReceipt()
         {
             var cmd = new TremolCancelFiscalReceipt(this);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 
-using DorterelPrinter;
+using static SyraRex.DorterelPrinter;
 
 namespace SyraRex.Protocols.XDatecs
 {
@@ -11,6 +11,9 @@ namespace SyraRex.Protocols.XDatecs
 
     public class XDatecsProtocol : DatecsProtocol
     {
+        private const byte ETX = 0x03;
+        private const byte NAK = 0x15;
+
         private const byte ERROR_0_PRINTER_HATCH_OPEN = 0x40;
         private const byte ERROR_0_PRINTING_DEVICE_FAULT = 0x10;
         private const byte ERROR_0_DATE_TIME_NOT_SET = 0x04;
@@ -82,7 +85,7 @@ namespace SyraRex.Protocols.XDatecs
                 new ProtocolStatusInfo() { Code = ERROR_4_FISCAL_MEMORY_LOW, Text = "ERROR_4_FISCAL_MEMORY_LOW", ByteIndex = 4 },
                 new ProtocolStatusInfo() { Code = ERROR_4_INDIVIDUAL_NUMBER_SET, Text= "ERROR_4_INDIVIDUAL_NUMBER_SET", ByteIndex = 4 },
                 new ProtocolStatusInfo() { Code = ERROR_4_EIK_SET, Text = "ERROR_4_EIK_SET", ByteIndex = 4 },
-                new ProtocolStatusInfo() { Code = ERROR_5_LAST_MEMORY_WRITE_UNSUCCESSFUL, Text = "ERROR_5_LAST_MEMORY_WRITE_UNSUCCESSFUL", ByteIndex = 4 },
+                new ProtocolStatusInfo() { Code = ERROR_5_LAST_MEMORY_WRITE_UNSUCCESSFUL, Text = "ERROR_5_LAST_MEMORY_WRITE_UNSUCCESSFUL", ByteIndex = 5 },
                 new ProtocolStatusInfo() { Code = ERROR_5_TAX_RATES_SET, Text = "ERROR_5_TAX_RATES_SET", ByteIndex = 5 },
                 new ProtocolStatusInfo() { Code = ERROR_5_FISCAL_MODE_SET, Text = "ERROR_5_FISCAL_MODE_SET", ByteIndex = 5 },
                 new ProtocolStatusInfo() { Code = ERROR_5_LAST_MEMORY_FORMATTED, Text = "ERROR_5_LAST_MEMORY_FORMATTED", ByteIndex = 5 },
@@ -110,7 +113,7 @@ namespace SyraRex.Protocols.XDatecs
                 new ProtocolStatusInfo() { Code = ERROR_2_NO_PAPER, Text = "ERROR_2_NO_PAPER", ByteIndex = 2 },
                 new ProtocolStatusInfo() { Code = ERROR_4_FISCAL_MEMORY_FULL, Text = "ERROR_4_FISCAL_MEMORY_FULL", ByteIndex = 4 },
                 new ProtocolStatusInfo() { Code = ERROR_4_FISCAL_MEMORY_WRITE_ERROR, Text = "ERROR_4_FISCAL_MEMORY_WRITE_ERROR", ByteIndex = 4},
-                new ProtocolStatusInfo() { Code = ERROR_5_FISCAL_MEMORY_READ_ERROR, Text = "ERROR_5_FISCAL_MEMORY_READ_ERROR", ByteIndex = 4}
+                new ProtocolStatusInfo() { Code = ERROR_5_FISCAL_MEMORY_READ_ERROR, Text = "ERROR_5_FISCAL_MEMORY_READ_ERROR", ByteIndex = 5}
             };
         }
 
@@ -309,7 +312,7 @@ namespace SyraRex.Protocols.XDatecs
             info.FmNumber = command.Result.FM;
             info.Name = command.Result.Name;
 
-            info.IsFiscalReceiptOpen = this.isByteOn(command.RawStatus, ERROR_2_OPEN_FISCAL_RECEIPT);
+            info.IsFiscalReceiptOpen = this.isByteOn(command.RawStatus, 2, ERROR_2_OPEN_FISCAL_RECEIPT);
 
             this.PrinterInfo = info;
 
@@ -317,12 +320,10 @@ namespace SyraRex.Protocols.XDatecs
         }
 
         /// <summary>
-        /// The code must appear in GetStatuses. If it does not, Find returns null and the index
-        /// lookup throws.
+        /// Tells whether all bits of errorCode are set in the status byte at byteIndex.
         /// </summary>
-        public bool isByteOn(byte[] status, byte errorCode) {
-          ProtocolStatusInfo info = GetStatuses().Find(s => s.Code == errorCode);
-          byte currentByte = status[info.ByteIndex];
+        public bool isByteOn(byte[] status, int byteIndex, byte errorCode) {
+          byte currentByte = status[byteIndex];
           bool isByteOn = (currentByte & errorCode) == errorCode;
           return isByteOn;
         }

@@ -12,6 +12,8 @@ namespace SyraRex.Protocols.Daisy.Commands
         {
         }
 
+        public override string Name => "detailed-financial-report";
+
         public override byte GetCode()
         {
             return 0x5E;

@@ -11,6 +11,8 @@ namespace SyraRex.Protocols.Datecs.Commands
         /// <summary>
         /// The detailed report uses code 0x5E. The period data comes from the periodic base class.
         /// </summary>
+        public override string Name => "detailed-financial-report";
+
         public override byte GetCode()
         {
             return 0x5E;

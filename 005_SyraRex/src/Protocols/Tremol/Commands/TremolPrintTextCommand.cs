@@ -15,7 +15,7 @@ namespace SyraRex.Protocols.Tremol.Commands
 
         public override string Name
         {
-            get { return "tremo-print-text"; }
+            get { return "tremol-print-text"; }
         }
 
         public override byte GetCode()

@@ -42,10 +42,9 @@ namespace SyraRex.Protocols.XDatecs.Commands
 		private const int MAX_RETRIES = 3;
 		private const int MAX_DATA_SIZE = 218;
 		/// <summary>
-		/// With 1250, bytes of 0x80 and above pass through unchanged in both directions, and the
-		/// table is not used.
+		/// Windows-1251, as GetEncoding(); bytes of 0x80 and above go through the table.
 		/// </summary>
-		private int codePage = 1250;
+		private int codePage = 1251;
 
 
 		public XDatecsCommand(XDatecsProtocol protocol) : base(protocol)
@@ -63,9 +62,9 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			var seq = GetSequenceNumber();
 			var code = GetCode();
 
-			// The buffer always has MAX_DATA_SIZE bytes, whatever the frame length, and the unused
-			// tail stays zero.
-			byte[] buf = new byte[MAX_DATA_SIZE];
+			// Room for the largest data plus the 16 framing bytes; the frame is cut to its length
+			// before it is returned.
+			byte[] buf = new byte[MAX_DATA_SIZE + 16];
 			uint count = 0;
 			int crc = 0;
 
@@ -111,6 +110,7 @@ namespace SyraRex.Protocols.XDatecs.Commands
 
 			buf[count++] = 0x03; // 1 Byte EOT
 
+			Array.Resize(ref buf, (int)count);
 			return buf;
 		}
 

@@ -34,6 +34,10 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			// left.
 			var rawLen = (response.Length - 50);
 			var str1 = System.Text.Encoding.ASCII.GetString(response, index, rawLen);
+			// The reply starts with its error code field, which goes before the name.
+			var nameStart = str1.IndexOf('\t');
+			errCode = str1.Substring(0, nameStart);
+			str1 = str1.Substring(nameStart + 1);
 			index += rawLen;
 			index++; // skip the tab character
 			var str2 = System.Text.Encoding.ASCII.GetString(response, index, 4);
@@ -55,8 +59,8 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			index += 8;
 			index++; // skip the tab character
 			var str8 = System.Text.Encoding.ASCII.GetString(response, index, 8);
-			// errCode is always null here. Note that str8 goes to fm and str7 goes to ser,
-			// following the constructor's parameter order.
+			// Note that str8 goes to fm and str7 goes to ser, following the constructor's parameter
+			// order.
 			Result = new XDatecsDiagnostics(errCode, str1, str2, str3, str4, str5, str6, str8, str7, System.Text.Encoding.ASCII.GetString(response));
 
 			return response;

@@ -34,11 +34,10 @@ namespace SyraRex.Protocols.XDatecs.Commands
 
 		protected virtual List<string> GetArgumentList()
 		{
-			// Without a UNP the till number moves to the third position. The list then ends with
-			// the empty invoice, which GetData appends again.
+			// Without a UNP the till number moves to the third position.
 			if (string.IsNullOrEmpty(unp))
 			{
-				return new List<string>() { operatorNumber.ToString(), operatorPassword, tillNumber, invoice };
+				return new List<string>() { operatorNumber.ToString(), operatorPassword, tillNumber };
 			}
 			else
 			{
