@@ -11,7 +11,6 @@ using BraraFen.ZenreMex;
 using BraraFen.Interfaces;
 using BraraFen.Server;
 using Message = VideoOS.Platform.Messaging.Message;
-using Version = VideoOS.Platform.Version;
 using BraraFen.Client;
 using BraraFen.Background;
 

@@ -19,6 +19,7 @@ namespace WampSharp.WebSocket4Net
         private readonly ClientWebSocket socket = new ClientWebSocket();
         private readonly object sendGate = new object();
         private Task sendTail = Task.CompletedTask;
+        private int disposed;
 
         public Task ConnectAsync(Uri address)
         {
@@ -74,8 +75,11 @@ namespace WampSharp.WebSocket4Net
 
         public void Dispose()
         {
-            socket.Abort();
-            socket.Dispose();
+            if (Interlocked.Exchange(ref disposed, 1) == 0)
+            {
+                socket.Abort();
+                socket.Dispose();
+            }
         }
 
         private Task Enqueue(Func<Task> send)

@@ -33,6 +33,10 @@ namespace BraraFen.Connect
         public string DbPath { get; set; }
         public bool DisplayErrorMessage { get; set; } = false;
         public Microsoft.EntityFrameworkCore.Infrastructure.DatabaseFacade DatabaseFacade => this.Database;
+        static ConnectContext()
+        {
+            SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
+        }
         public ConnectContext()
         {
             var folder = Environment.SpecialFolder.LocalApplicationData;

@@ -13,7 +13,7 @@ using System.Xml.Linq;
 using VideoOS.Platform;
 using VideoOS.Platform.Login;
 using Timer = System.Timers.Timer;
-using ControlerMaper;
+using static BraraFen.ControlerMaper;
 using static BraraFen.Connect.IntegrationHelpers.ErrorLogger;
 using BraraFen.Connect.IntegrationHelpers;
 using BraraFen.Connect.Models;
@@ -1202,6 +1202,18 @@ namespace BraraFen.Connect
             // attached again; the old client is not disconnected here.
             Wamp = null;
         }
+        #endregion
+
+        #region Not written yet
+        // IControler members this controller does not carry out yet; each throws
+        // NotImplementedException until it is written.
+        public void M_Key_Press(string dirno, bool isPressed) => throw new NotImplementedException();
+        public void C_Key_Press(string dirno, bool isPressed) => throw new NotImplementedException();
+        public Task CallGroup(Group group) => throw new NotImplementedException();
+        public Task MessageToGroup(Group group, GroupMessage msg, bool play, bool repeat = false, int repeatAmmount = 0) => throw new NotImplementedException();
+        public void AddGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
+        public void UpdateGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
+        public void RemoveGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
         #endregion
     }
 }

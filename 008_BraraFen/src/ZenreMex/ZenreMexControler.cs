@@ -1341,5 +1341,18 @@ namespace BraraFen.ZenreMex
         /// </summary>
         private readonly Window _popupWindow = new Window();
         #endregion PopupWindow
+
+        #region Not written yet
+        // IControler members this controller does not carry out yet; each throws
+        // NotImplementedException until it is written.
+        public void OpenDoor(Device device) => throw new NotImplementedException();
+        public void M_Key_Press(string dirno, bool isPressed) => throw new NotImplementedException();
+        public void C_Key_Press(string dirno, bool isPressed) => throw new NotImplementedException();
+        public Task CallGroup(Group group) => throw new NotImplementedException();
+        public Task MessageToGroup(Group group, GroupMessage msg, bool play, bool repeat = false, int repeatAmmount = 0) => throw new NotImplementedException();
+        public void AddGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
+        public void UpdateGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
+        public void RemoveGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
+        #endregion
     }
 }

@@ -1,0 +1,23 @@
+using System;
+using VideoOS.Platform.Background;
+
+namespace BraraFen.Background
+{
+    /// <summary>
+    /// The plug-in's part that runs in every environment. Only its identity is declared so far.
+    /// </summary>
+    public class BraraFenBackgroundPlugin : BackgroundPlugin
+    {
+        public override Guid Id => BraraFenDefinition.BraraFenBackgroundPlugin;
+
+        public override string Name => "Selrevel Call Handler Background";
+
+        public override void Init()
+        {
+        }
+
+        public override void Close()
+        {
+        }
+    }
+}

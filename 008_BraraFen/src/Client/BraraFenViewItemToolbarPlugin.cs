@@ -1,0 +1,23 @@
+using System;
+using VideoOS.Platform.Client;
+
+namespace BraraFen.Client
+{
+    /// <summary>
+    /// The plug-in's button on view item toolbars. Only its identity is declared so far.
+    /// </summary>
+    public class BraraFenViewItemToolbarPlugin : ViewItemToolbarPlugin
+    {
+        public override Guid Id => BraraFenDefinition.BraraFenViewItemToolbarPluginId;
+
+        public override string Name => "Selrevel Call Handler";
+
+        public override void Init()
+        {
+        }
+
+        public override void Close()
+        {
+        }
+    }
+}

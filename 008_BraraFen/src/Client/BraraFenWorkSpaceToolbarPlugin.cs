@@ -1,0 +1,23 @@
+using System;
+using VideoOS.Platform.Client;
+
+namespace BraraFen.Client
+{
+    /// <summary>
+    /// The plug-in's button on the workspace toolbar. Only its identity is declared so far.
+    /// </summary>
+    public class BraraFenWorkSpaceToolbarPlugin : WorkSpaceToolbarPlugin
+    {
+        public override Guid Id => BraraFenDefinition.BraraFenWorkSpaceToolbarPluginId;
+
+        public override string Name => "Selrevel Call Handler";
+
+        public override void Init()
+        {
+        }
+
+        public override void Close()
+        {
+        }
+    }
+}
