@@ -165,7 +165,7 @@ namespace SyraRex
 		{
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
 			{
-				return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Dorterel/Print/";
+				return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create) + "/Dorterel/Print/";
 			}
 			else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 			{
