@@ -94,8 +94,15 @@ namespace TestSupport
             }
         }
 
-        public virtual void Dispose()
+        bool disposed;
+
+        public void Dispose()
         {
+            if (disposed)
+            {
+                return;
+            }
+            disposed = true;
             if (!process.HasExited)
             {
                 process.Kill(true);
