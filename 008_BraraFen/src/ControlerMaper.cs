@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using BraraFen.Connect;
 using BraraFen.ZenreMex;
+using BraraFen.AlphaCom;
 using BraraFen.Interfaces;
 using System.Threading;
 
@@ -26,7 +27,7 @@ namespace BraraFen
                 // the same one until Dispose or SetControler replaces it.
                 if(_controler == null)
                 {
-                    _controler = ZenreMexControler.Instance;
+                    _controler = GetControler(GetStoredControllerName());
                 }
                 return _controler;
             }
@@ -77,8 +78,18 @@ namespace BraraFen
         {
             get
             {
-                return new List<string>() { "CONNECT", "ALPHA COM" };
+                return new List<string>() { "CONNECT", "ALPHA COM", "IC-EDGE" };
             }
+        }
+
+        /// <summary>
+        /// The controller for a name from ControlerList; any other name gets the IC-EDGE one.
+        /// </summary>
+        public static IControler GetControler(string name)
+        {
+            if (name == "CONNECT") return ConnectController.GetInstance();
+            if (name == "ALPHA COM") return AlphaComControler.Instance;
+            return ZenreMexControler.Instance;
         }
 
         private static string GetStoredControllerName()

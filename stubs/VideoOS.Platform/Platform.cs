@@ -94,7 +94,8 @@ namespace VideoOS.Platform.Login
     }
 
     /// <summary>
-    /// Keeps one login per site, made on first request for the user running the host.
+    /// Keeps one login per site, made on first request. Its name is the machine's, which is how
+    /// the plug-in keys its operator row (one per machine).
     /// </summary>
     public static class LoginSettingsCache
     {
@@ -106,7 +107,7 @@ namespace VideoOS.Platform.Login
             {
                 if (!_cache.TryGetValue(site.FQID.ObjectId, out LoginSettings settings))
                 {
-                    settings = new LoginSettings { Name = Environment.UserName };
+                    settings = new LoginSettings { Name = Environment.MachineName };
                     _cache.Add(site.FQID.ObjectId, settings);
                 }
                 return settings;

@@ -1,5 +1,5 @@
 // Stand-in for the video management client's SDK (assembly VideoOS.Platform): the plug-in base
-// classes the host loads, with the members the plug-in's classes override.
+// classes the host loads, with the members the plug-in's classes override and the host calls.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -46,11 +46,25 @@ namespace VideoOS.Platform.Client
         public abstract void Close();
     }
 
-    public abstract class ViewItemPlugin : ClientPlugin { }
+    /// <summary>
+    /// A kind of view item; the host asks it for a new control for each view item it shows.
+    /// </summary>
+    public abstract class ViewItemPlugin : ClientPlugin
+    {
+        public abstract System.Windows.Controls.UserControl GenerateWpfUserControl();
+    }
 
     public abstract class SidePanelPlugin : ClientPlugin { }
 
-    public abstract class WorkSpacePlugin : ClientPlugin { }
+    /// <summary>
+    /// A workspace tab of the client. The host lays out its view by ViewLayout and fills each cell
+    /// with a view item of the plug-in whose id stands at the same place in ViewItemPluginIds.
+    /// </summary>
+    public abstract class WorkSpacePlugin : ClientPlugin
+    {
+        public abstract ViewLayout ViewLayout { get; }
+        public abstract List<Guid> ViewItemPluginIds { get; }
+    }
 
     public abstract class SettingsPanelPlugin : ClientPlugin { }
 
@@ -62,6 +76,11 @@ namespace VideoOS.Platform.Client
     {
         public abstract Guid Id { get; }
         public abstract string DisplayName { get; }
+
+        /// <summary>
+        /// The cells of the layout on a 1000 x 1000 grid.
+        /// </summary>
+        public abstract Rectangle[] Rectangles { get; }
     }
 
     /// <summary>

@@ -4,7 +4,8 @@ using VideoOS.Platform.Background;
 namespace BraraFen.Background
 {
     /// <summary>
-    /// The plug-in's part that runs in every environment. Only its identity is declared so far.
+    /// The plug-in's part that runs in every environment. It is registered with its id and
+    /// name only; it adds no content of its own.
     /// </summary>
     public class BraraFenBackgroundPlugin : BackgroundPlugin
     {

@@ -4,7 +4,8 @@ using VideoOS.Platform.Client;
 namespace BraraFen.Client
 {
     /// <summary>
-    /// The plug-in's page in the client's settings. Only its identity is declared so far.
+    /// The plug-in's page in the client's settings. It is registered with its id and
+    /// name only; it adds no content of its own.
     /// </summary>
     public class BraraFenSettingsPanelPlugin : SettingsPanelPlugin
     {

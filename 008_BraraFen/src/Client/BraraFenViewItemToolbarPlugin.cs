@@ -4,7 +4,8 @@ using VideoOS.Platform.Client;
 namespace BraraFen.Client
 {
     /// <summary>
-    /// The plug-in's button on view item toolbars. Only its identity is declared so far.
+    /// The plug-in's button on view item toolbars. It is registered with its id and
+    /// name only; it adds no content of its own.
     /// </summary>
     public class BraraFenViewItemToolbarPlugin : ViewItemToolbarPlugin
     {

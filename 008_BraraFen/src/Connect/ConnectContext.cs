@@ -293,11 +293,9 @@ namespace BraraFen.Connect
         // Method to get the SQL statement for creating a table based on the entity type name
         private string GetCreateTableSQLFor(string tableName)
         {
-            // Trim 's' from the end of the table name to get singular form
-            string singularTableName = tableName.TrimEnd('s');
-
-            // Get the entity type from the context
-            var entityType = FindEntityTypeByName(singularTableName);
+            // Get the entity type mapped to this table; a table's name is not always its entity's
+            // name with an 's' (Cameras holds XProtectCamera)
+            var entityType = Model.GetEntityTypes().First(e => e.GetTableName() == tableName);
 
             // Start building the SQL string with proper indentation
             var sb = new IndentedStringBuilder();

@@ -130,7 +130,7 @@ namespace BraraFen.Connect
                     {
                         // Load failures are swallowed so that a missing or broken database falls
                         // through to creating a new operator row.
-                        _operator = DbContext.Operators.Where(x => x.MachineName == LoginSettings.Name).Include(e => e.Confguration).FirstOrDefault();
+                        _operator = DbContext.Operators.Where(x => x.MachineName == Environment.MachineName).Include(e => e.Confguration).FirstOrDefault();
                     }
                     catch
                     {
@@ -140,8 +140,6 @@ namespace BraraFen.Connect
                     if (_operator == null)
                     {
 
-                        // The new row uses Environment.MachineName while the lookups use
-                        // LoginSettings.Name; if the two differ, the reload below returns null.
                         _operator = new Operator(Environment.MachineName);
                         DbContext.Operators.Add(_operator);
                         ((ConnectContext)DbContext).SaveChanges();
@@ -151,7 +149,7 @@ namespace BraraFen.Connect
                     // Reloaded without Include, so Confguration depends on how the context loads
                     // it; ResetConfiguration above reads the operator through the Wamp getter
                     // before this assignment completes.
-                    _operator = DbContext.Operators.Where(x => x.MachineName == LoginSettings.Name).FirstOrDefault();
+                    _operator = DbContext.Operators.Where(x => x.MachineName == Environment.MachineName).FirstOrDefault();
                 }
                 return _operator;
             }
@@ -1204,16 +1202,51 @@ namespace BraraFen.Connect
         }
         #endregion
 
-        #region Not written yet
-        // IControler members this controller does not carry out yet; each throws
-        // NotImplementedException until it is written.
-        public void M_Key_Press(string dirno, bool isPressed) => throw new NotImplementedException();
-        public void C_Key_Press(string dirno, bool isPressed) => throw new NotImplementedException();
-        public Task CallGroup(Group group) => throw new NotImplementedException();
-        public Task MessageToGroup(Group group, GroupMessage msg, bool play, bool repeat = false, int repeatAmmount = 0) => throw new NotImplementedException();
-        public void AddGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
-        public void UpdateGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
-        public void RemoveGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
+        #region Groups
+        // The CONNECT client has no key or message requests, so push-to-talk and prerecorded
+        // messages are refused; a group is called through its number like any device.
+        public void M_Key_Press(string dirno, bool isPressed)
+        {
+            throw new NotSupportedException("CONNECT doesn't support the M key!");
+        }
+
+        // The C key clears the station's calls.
+        public void C_Key_Press(string dirno, bool isPressed)
+        {
+            if (isPressed) Wamp.DeleteCalls(dirno);
+        }
+
+        public async Task CallGroup(Group group)
+        {
+            await PostCall(OperatorDirNo, group.GroupNo, "setup");
+        }
+
+        public Task MessageToGroup(Group group, GroupMessage msg, bool play, bool repeat = false, int repeatAmmount = 0)
+        {
+            throw new NotSupportedException("CONNECT doesn't support group messages!");
+        }
+
+        // Group messages are rows of the database; OnGroupsMsgUpdate tells the views to reload them.
+        public void AddGroupMessage(GroupMessage groupMessage)
+        {
+            DbContext.GroupMessages.Add(groupMessage);
+            DbContext.SaveChanges();
+            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+        }
+
+        public void UpdateGroupMessage(GroupMessage groupMessage)
+        {
+            DbContext.GroupMessages.Update(groupMessage);
+            DbContext.SaveChanges();
+            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+        }
+
+        public void RemoveGroupMessage(GroupMessage groupMessage)
+        {
+            DbContext.GroupMessages.Remove(groupMessage);
+            DbContext.SaveChanges();
+            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+        }
         #endregion
     }
 }

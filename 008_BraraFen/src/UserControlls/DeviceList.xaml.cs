@@ -97,7 +97,7 @@ namespace BraraFen.UserControlls
            {
                if (((ListViewItem)sender).Content != null)
                {
-                   if (((ListViewItem)sender).Content is wamp_device_registration_element content)
+                   if (((ListViewItem)sender).Content is Device content)
                    {
                        // Only stations in the exact state "reachable" become the selected target;
                        // a click on any other row leaves the previous selection unchanged.
@@ -117,7 +117,7 @@ namespace BraraFen.UserControlls
            (Action)(() =>
            {
                var button = sender as Button;
-               var deviceInfo = button.DataContext as wamp_device_registration_element;
+               var deviceInfo = button.DataContext as Device;
 
                if (deviceInfo != null)
                {

@@ -278,6 +278,7 @@ namespace BraraFen.UserControlls
                // The flag is set after the popup opens, on the UI thread, so the busy state and
                // the popup change together.
                group.IsBussy = true;
+               this.DataContext = GroupCollection.OrderBy(g => g.GroupNo).ToList();
            }));
         }
     }

@@ -118,6 +118,7 @@ namespace BraraFen.ZenreMex
 
         public void AnswerQueuedCall(CallLegElement queuedDevice)
         {
+            Task.Run(async () => { await PostCall(queuedDevice.from_dirno, OperatorDirNo, "answer"); });
         }
 
         /// <summary>
@@ -658,7 +659,7 @@ namespace BraraFen.ZenreMex
             var sipDeviceDirno_1 = callElement.from_dirno != ControlerMaper.Controler.OperatorDirNo ? callElement.from_dirno : callElement.to_dirno;
             UpdateDeviceState(sipDeviceDirno_1, state);
 
-            var sipDeviceDirno_2 = callElement.to_dirno != ControlerMaper.Controler.OperatorDirNo ? callElement.to_dirno : callElement.to_dirno;
+            var sipDeviceDirno_2 = callElement.to_dirno != ControlerMaper.Controler.OperatorDirNo ? callElement.to_dirno : callElement.from_dirno;
             if (sipDeviceDirno_2 != sipDeviceDirno_1)
                 UpdateDeviceState(sipDeviceDirno_2, state);
 
@@ -696,7 +697,7 @@ namespace BraraFen.ZenreMex
                 var sipDeviceDirno_1 = newCallElement.from_dirno != ControlerMaper.Controler.OperatorDirNo ? newCallElement.from_dirno : newCallElement.to_dirno;
                 UpdateDeviceState(sipDeviceDirno_1, state);
 
-                var sipDeviceDirno_2 = newCallElement.to_dirno != ControlerMaper.Controler.OperatorDirNo ? newCallElement.to_dirno : newCallElement.to_dirno;
+                var sipDeviceDirno_2 = newCallElement.to_dirno != ControlerMaper.Controler.OperatorDirNo ? newCallElement.to_dirno : newCallElement.from_dirno;
                 if (sipDeviceDirno_2 != sipDeviceDirno_1)
                     UpdateDeviceState(sipDeviceDirno_2, state);
 
@@ -1342,17 +1343,48 @@ namespace BraraFen.ZenreMex
         private readonly Window _popupWindow = new Window();
         #endregion PopupWindow
 
-        #region Not written yet
-        // IControler members this controller does not carry out yet; each throws
-        // NotImplementedException until it is written.
-        public void OpenDoor(Device device) => throw new NotImplementedException();
-        public void M_Key_Press(string dirno, bool isPressed) => throw new NotImplementedException();
-        public void C_Key_Press(string dirno, bool isPressed) => throw new NotImplementedException();
-        public Task CallGroup(Group group) => throw new NotImplementedException();
-        public Task MessageToGroup(Group group, GroupMessage msg, bool play, bool repeat = false, int repeatAmmount = 0) => throw new NotImplementedException();
-        public void AddGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
-        public void UpdateGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
-        public void RemoveGroupMessage(GroupMessage groupMessage) => throw new NotImplementedException();
+        #region Not offered
+        // The IC-EDGE client has no door, key or group requests and the view drops the Broadcast
+        // tab on this platform, so these are refused like ResetWampConfiguration.
+        public void OpenDoor(Device device)
+        {
+            throw new NotSupportedException("IC-EDGE doesn't support door opening!");
+        }
+
+        public void M_Key_Press(string dirno, bool isPressed)
+        {
+            throw new NotSupportedException("IC-EDGE doesn't support the M key!");
+        }
+
+        public void C_Key_Press(string dirno, bool isPressed)
+        {
+            throw new NotSupportedException("IC-EDGE doesn't support the C key!");
+        }
+
+        public Task CallGroup(Group group)
+        {
+            throw new NotSupportedException("IC-EDGE doesn't support group calls!");
+        }
+
+        public Task MessageToGroup(Group group, GroupMessage msg, bool play, bool repeat = false, int repeatAmmount = 0)
+        {
+            throw new NotSupportedException("IC-EDGE doesn't support group messages!");
+        }
+
+        public void AddGroupMessage(GroupMessage groupMessage)
+        {
+            throw new NotSupportedException("IC-EDGE doesn't support group messages!");
+        }
+
+        public void UpdateGroupMessage(GroupMessage groupMessage)
+        {
+            throw new NotSupportedException("IC-EDGE doesn't support group messages!");
+        }
+
+        public void RemoveGroupMessage(GroupMessage groupMessage)
+        {
+            throw new NotSupportedException("IC-EDGE doesn't support group messages!");
+        }
         #endregion
     }
 }

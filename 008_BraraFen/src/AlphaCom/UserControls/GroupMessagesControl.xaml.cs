@@ -30,7 +30,7 @@ namespace BraraFen.AlphaCom.UserControls
                     if (_groupName != value)
                     {
                         _groupName = value;
-                        OnPropertyChanged(nameof(_groupName));
+                        OnPropertyChanged(nameof(GroupName));
                     }
                 }
             }
@@ -42,7 +42,7 @@ namespace BraraFen.AlphaCom.UserControls
                     if (_groupNo != value)
                     {
                         _groupNo = value;
-                        OnPropertyChanged(nameof(_groupNo));
+                        OnPropertyChanged(nameof(GroupNo));
                     }
                 }
             }
@@ -99,7 +99,7 @@ namespace BraraFen.AlphaCom.UserControls
                         // Turning infinite repeat on sets 255 and turning it off sets 2, so a
                         // count typed earlier is replaced.
                         RepeatNumber = value? 255 : 2; 
-                        OnPropertyChanged(nameof(infiniteRepeat));
+                        OnPropertyChanged(nameof(InfiniteRepeat));
                     }
                 }
             }
