@@ -1,5 +1,5 @@
 // Stand-in for System.ServiceProcess.ServiceController (the Windows service manager, absent off Windows),
-// compiled into the supervisor instead of the package when it is not built on Windows. It keeps a status
+// compiled into the supervisor in place of the package's types when it is not built on Windows. It keeps a status
 // per service name in the supervisor's own process; a service not seen before counts as Running, as an
 // installed print service is when the supervisor starts. Only the members the supervisor calls.
 using System.Collections.Concurrent;

@@ -51,7 +51,7 @@ namespace SupervisorService
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 // Linux
-                configPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Dorterel/Print/supervisor.cfg";
+                configPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create) + "/Dorterel/Print/supervisor.cfg";
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
