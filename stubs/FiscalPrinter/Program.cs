@@ -85,9 +85,10 @@ while ((count = input.Read(received, 0, received.Length)) > 0)
         if (frame != null)
         {
             Answer answer = printer.Answer(frame);
-            output.Write(framing.Reply(frame, answer));
             string reply = answer.Refusal != Refusal.None ? "refused " + answer.Refusal : answer.Data == null ? "status" : Quote(answer.Data);
+            // Logged before the answer goes out, so whoever has the answer finds the frame logged.
             log.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {family} seq={frame.Seq} cmd=0x{frame.Code:X2} data={Quote(Printer.Encoding.GetString(frame.Data))} -> {reply}");
+            output.Write(framing.Reply(frame, answer));
         }
         output.Flush();
     } while (frame != null);

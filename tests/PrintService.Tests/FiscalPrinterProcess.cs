@@ -12,12 +12,13 @@ namespace PrintService.Tests
         public readonly string Port;
         public readonly string LogPath;
 
-        public FiscalPrinterProcess(string family, string serial)
+        /// <summary>Options go to the stand-in as they are, e.g. "--name", "Каса 1".</summary>
+        public FiscalPrinterProcess(string family, string serial, params string[] options)
         {
             var folder = Directory.CreateTempSubdirectory("printer").FullName;
             Port = Path.Combine(folder, "tty");
             LogPath = Path.Combine(folder, "frames.log");
-            process = new RunningProcess(Repo.Path_("stubs", "FiscalPrinter", "start.sh"), new[] { family, Port, serial, "--log", LogPath });
+            process = new RunningProcess(Repo.Path_("stubs", "FiscalPrinter", "start.sh"), new[] { family, Port, serial, "--log", LogPath }.Concat(options));
             var end = DateTime.UtcNow.AddSeconds(30);
             while (!File.Exists(Port))
             {

@@ -421,6 +421,7 @@ namespace SyraRex.Protocols.Tremol
         public override PrinterInfo Probe(bool publishResults = false)
         {
             TremolDiagnosticsCommand diag = new TremolDiagnosticsCommand(this);
+            diag.ShouldPublishResults = publishResults;
 
             SendCommand(diag);
 

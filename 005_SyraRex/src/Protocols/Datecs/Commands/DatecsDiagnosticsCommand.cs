@@ -26,6 +26,9 @@ namespace SyraRex.Protocols.Datecs.Commands
         /// </summary>
         public override byte[] DeserializeResponse(byte[] response)
         {
+            // Published once the reply is parsed, so the progress carries the diagnostics.
+            bool publish = ShouldPublishResults;
+            ShouldPublishResults = false;
             response = base.DeserializeResponse(response);
 
             int nameLength = (response.Length - 59);
@@ -62,6 +65,8 @@ namespace SyraRex.Protocols.Datecs.Commands
 
             // Note the argument order: fm comes before ser.
             Result = new DatecsDiagnostics(name, fwRev, fwDate, fwTime, chk, sw, fm, ser, Encoding.ASCII.GetString(response));
+            ShouldPublishResults = publish;
+            OnProgress(this);
 
 
 

@@ -26,6 +26,9 @@ namespace SyraRex.Protocols.XDatecs.Commands
 
 		public override byte[] DeserializeResponse(byte[] response)
 		{
+			// Published once the reply is parsed, so the progress carries the diagnostics.
+			bool publish = ShouldPublishResults;
+			ShouldPublishResults = false;
 			response = base.DeserializeResponse(response);
 			string errCode = null;
 			int index = 0;
@@ -62,6 +65,8 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			// Note that str8 goes to fm and str7 goes to ser, following the constructor's parameter
 			// order.
 			Result = new XDatecsDiagnostics(errCode, str1, str2, str3, str4, str5, str6, str8, str7, System.Text.Encoding.ASCII.GetString(response));
+			ShouldPublishResults = publish;
+			OnProgress(this);
 
 			return response;
 		}
