@@ -206,7 +206,7 @@ namespace ZenreMex.Zap.Client
 		}
 
 		/// <summary>
-		/// The host part of a SIP contact: "sip:201@10.0.0.5:5060;transport=udp" gives "10.0.0.5".
+		/// The host part of a SIP contact: "sip:201@127.0.0.5:5060;transport=udp" gives "127.0.0.5".
 		/// </summary>
 		private static string IpFromContact(string contact)
 		{

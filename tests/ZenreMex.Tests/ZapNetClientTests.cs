@@ -93,13 +93,13 @@ namespace ZenreMex.Tests
         [Fact]
         public void Subscribe_RaisesAcksAndRegistrationList()
         {
-            _controller.Register("201", "10.0.0.5", "Door");
-            _controller.Register("202", "10.0.0.6", "Gate");
+            _controller.Register("201", "127.0.0.5", "Door");
+            _controller.Register("202", "127.0.0.6", "Gate");
             Open(_controller.Port);
             Assert.Equal("up True", Next());
             Assert.Equal("call ack", Next());
             Assert.Equal("registration ack", Next());
-            Assert.Equal("list 201,10.0.0.5,Door;202,10.0.0.6,Gate", Next());
+            Assert.Equal("list 201,127.0.0.5,Door;202,127.0.0.6,Gate", Next());
         }
 
         [Fact]
@@ -130,10 +130,10 @@ namespace ZenreMex.Tests
         public void RegistrationChange_RaisesRegisterThenDeregister()
         {
             OpenSubscribed();
-            _controller.Register("203", "10.0.0.7", "Lobby");
-            Assert.Equal("registration 203,10.0.0.7,Lobby,False", Next());
+            _controller.Register("203", "127.0.0.7", "Lobby");
+            Assert.Equal("registration 203,127.0.0.7,Lobby,False", Next());
             _controller.Unregister("203");
-            Assert.Equal("registration 203,10.0.0.7,Lobby,True", Next());
+            Assert.Equal("registration 203,127.0.0.7,Lobby,True", Next());
         }
 
         [Fact]
