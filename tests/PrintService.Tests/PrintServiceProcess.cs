@@ -62,7 +62,7 @@ namespace PrintService.Tests
         }
 
         /// <summary>Stops the program as a service stop or Ctrl+C does.</summary>
-        public void Stop() => process?.Stop();
+        public bool Stop() => process!.Stop();
 
         public void Dispose()
         {

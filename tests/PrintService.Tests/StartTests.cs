@@ -22,7 +22,7 @@ namespace PrintService.Tests
             Assert.NotEmpty(reply["errors"]!);
             Assert.Equal("no-such-action", (string?)reply["action"]);
 
-            service.Stop();
+            Assert.True(service.Stop());
         }
 
         [Fact]

@@ -80,18 +80,19 @@ namespace TestSupport
             return line;
         }
 
-        /// <summary>Ends the process the way Ctrl+C or a service stop does, then kills it if it lingers.</summary>
-        public void Stop()
+        /// <summary>
+        /// Ends the process the way Ctrl+C or a service stop does; tells whether it ended by itself
+        /// in time, and kills it if not.
+        /// </summary>
+        public bool Stop()
         {
-            if (process.HasExited)
-            {
-                return;
-            }
             Process.Start("kill", new[] { "-TERM", process.Id.ToString() })!.WaitForExit();
             if (!process.WaitForExit(10000))
             {
                 process.Kill(true);
+                return false;
             }
+            return process.ExitCode == 0;
         }
 
         bool disposed;
