@@ -23,6 +23,8 @@ namespace SyraRex
     {
         private IWampTopicProxy topicProxy = null;
         private ConcurrentQueue<Job> jobs = new ConcurrentQueue<Job>();
+        // True while a worker runs ProcessJobs; read and written under the queue's lock.
+        private bool processing = false;
         public IAsyncDisposable Subscription { get; set; }
 
         public WebsocketListener(IWampTopicProxy topicProxy)
@@ -40,13 +42,12 @@ namespace SyraRex
         //dequeue jobs until the list is empty
         private void ProcessJobs()
         {
-            while (!jobs.IsEmpty)
+            while (HasMoreJobs())
             {
                 Job jobInProgress = null;
 
                 // Peek, not dequeue: the running job must stay at the head so OnCommandExecuted
-                // can find it and so Event sees a non-empty queue and does not start a second
-                // worker.
+                // can find it and IsBusy holds while it runs.
                 if (!jobs.TryPeek(out jobInProgress))
                     continue;
 
@@ -90,6 +91,19 @@ namespace SyraRex
 
                 // OnJobDone dequeues the job; without it this loop would run the same job forever.
                 OnJobDone(publishData);
+            }
+        }
+
+        /// <summary>
+        /// Checked under the same lock as Event's start of a worker, so a request that arrives
+        /// while the last job is being published is run by this worker and not by a second one.
+        /// </summary>
+        private bool HasMoreJobs()
+        {
+            lock (jobs)
+            {
+                processing = !jobs.IsEmpty;
+                return processing;
             }
         }
 
@@ -168,10 +182,15 @@ namespace SyraRex
                 return;
             }
             
-            // Checked before enqueueing: only the request that finds the queue empty starts the
-            // worker; later ones are picked up by the running ProcessJobs loop.
-            bool processJobs = jobs.IsEmpty;
-            jobs.Enqueue(newJob);
+            // Only the request that finds no worker running starts one; later ones are picked up
+            // by the running ProcessJobs loop.
+            bool processJobs;
+            lock (jobs)
+            {
+                jobs.Enqueue(newJob);
+                processJobs = !processing;
+                processing = true;
+            }
 
             if (processJobs)
                 await Task.Factory.StartNew(ProcessJobs);
