@@ -80,6 +80,27 @@ namespace FiscalPrinter
             }
         }
 
+        /// <summary>The status bytes of a Datecs-style reply (each 0x80 plus its flags).</summary>
+        protected static byte[] Status(Answer answer, int length)
+        {
+            byte[] status = Enumerable.Repeat((byte)0x80, length).ToArray();
+            if (answer.Refusal == Refusal.Syntax) status[0] |= 0x01;
+            if (answer.Refusal == Refusal.NotAllowed) status[1] |= 0x02;
+            if (answer.FiscalOpen) status[2] |= 0x08;
+            if (answer.NonFiscalOpen) status[2] |= 0x20;
+            return status;
+        }
+
+        /// <summary>A Datecs-style reply: 01, the body (which ends in 05), its byte sum as nibbles, 03.</summary>
+        protected static byte[] Enclose(List<byte> body)
+        {
+            var frame = new List<byte> { 0x01 };
+            frame.AddRange(body);
+            frame.AddRange(Nibbles(body.Sum(b => b)));
+            frame.Add(0x03);
+            return frame.ToArray();
+        }
+
         /// <summary>Four characters 0x30 + nibble, most significant first.</summary>
         protected static byte[] Nibbles(int value)
         {
@@ -154,23 +175,14 @@ namespace FiscalPrinter
         public override byte[] Reply(Frame request, Answer answer)
         {
             byte[] data = Printer.Encoding.GetBytes(answer.Data ?? "");
-            byte[] status = Enumerable.Repeat((byte)0x80, 6).ToArray();
-            if (answer.Refusal == Refusal.Syntax) status[0] |= 0x01;
-            if (answer.Refusal == Refusal.NotAllowed) status[1] |= 0x02;
-            if (answer.FiscalOpen) status[2] |= 0x08;
-            if (answer.NonFiscalOpen) status[2] |= 0x20;
+            byte[] status = Status(answer, 6);
 
             var body = new List<byte> { (byte)(0x20 + 11 + data.Length), request.Seq, (byte)request.Code };
             body.AddRange(data);
             body.Add(0x04);
             body.AddRange(status);
             body.Add(0x05);
-
-            var frame = new List<byte> { 0x01 };
-            frame.AddRange(body);
-            frame.AddRange(Nibbles(body.Sum(b => b)));
-            frame.Add(0x03);
-            return frame.ToArray();
+            return Enclose(body);
         }
     }
 
@@ -215,11 +227,7 @@ namespace FiscalPrinter
         {
             string error = answer.Refusal == Refusal.None ? "0" : answer.Refusal == Refusal.Syntax ? "-111001" : "-111002";
             byte[] data = Printer.Encoding.GetBytes(string.IsNullOrEmpty(answer.Data) ? error : error + "\t" + answer.Data);
-            byte[] status = Enumerable.Repeat((byte)0x80, 8).ToArray();
-            if (answer.Refusal == Refusal.Syntax) status[0] |= 0x01;
-            if (answer.Refusal == Refusal.NotAllowed) status[1] |= 0x02;
-            if (answer.FiscalOpen) status[2] |= 0x08;
-            if (answer.NonFiscalOpen) status[2] |= 0x20;
+            byte[] status = Status(answer, 8);
 
             var body = new List<byte>();
             body.AddRange(Nibbles(0x20 + 19 + data.Length));
@@ -229,12 +237,7 @@ namespace FiscalPrinter
             body.Add(0x04);
             body.AddRange(status);
             body.Add(0x05);
-
-            var frame = new List<byte> { 0x01 };
-            frame.AddRange(body);
-            frame.AddRange(Nibbles(body.Sum(b => b)));
-            frame.Add(0x03);
-            return frame.ToArray();
+            return Enclose(body);
         }
     }
 
