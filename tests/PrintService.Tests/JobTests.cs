@@ -162,9 +162,9 @@ namespace PrintService.Tests
         }
 
         [Theory]
-        [InlineData("datecs", "5A", "71")]
-        [InlineData("xdatecs", "5A", "4C")]
-        public void Interrupted_receipt_resumes_where_it_stopped_and_once_done_is_not_printed_again(string family, string probe, string lastDocument)
+        [InlineData("datecs", "5A", "71", "35:\\tC")]
+        [InlineData("xdatecs", "5A", "4C", "35:2\\t26.50\\t")]
+        public void Interrupted_receipt_resumes_where_it_stopped_and_once_done_is_not_printed_again(string family, string probe, string lastDocument, string total)
         {
             var rig = rigs[family];
             string transaction = family + "-resumed";
@@ -182,6 +182,7 @@ namespace PrintService.Tests
             Assert.Equal("done", resumed.Status);
             Assert.Equal(new[] { probe, "3E", "31", "35", "38", lastDocument }, resumed.Codes);
             Assert.StartsWith("31:Bread", resumed.Frames[2]);
+            Assert.Equal(total, resumed.Frames[3]); // XDatecs pays the whole receipt, the item sold before included
             var document = (string?)resumed.Event("transaction-complete")["documentName"];
 
             var again = rig.Run("record-purchase", Purchase(transaction, false, Milk, Bread));

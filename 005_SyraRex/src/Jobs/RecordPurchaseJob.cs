@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 
 namespace SyraRex.Jobs
@@ -39,7 +40,8 @@ namespace SyraRex.Jobs
             printerImpl.PrinterInfo.IsFiscalPrinter = info.IsFiscalPrinterReceipt;
             string printerSerialNumber = printerImpl.PrinterInfo.SerialNumber;
 
-            double totalReceiptAmount = 0;
+            // The amount is the whole receipt's, items sold before a resume included.
+            double totalReceiptAmount = info.Receipts.Sum(receipt => receipt.ModifiedPrice * receipt.Quantity);
 
             // If the saved state says open but the printer reports no open fiscal receipt, the
             // saved progress is discarded and the receipt starts from scratch.
@@ -99,9 +101,6 @@ namespace SyraRex.Jobs
                     printerImpl.Sale(receipt);
                     printedReceipt.PrintedItemIndex = i;
                     printedReceipt.Save();
-                    // Only items sold in this run are summed, so after a resume the total excludes
-                    // earlier items; e.g. items at 2.50 x 2 and 1.00 x 3 give 8.00.
-                    totalReceiptAmount += receipt.ModifiedPrice * receipt.Quantity;
                 }
 
                 printedReceipt.ItemsPrinted = true;
