@@ -314,11 +314,11 @@ namespace BraraFen.AlphaCom
                     }
                 }
 
+                OpenPopupWindow(); // first, so the popup's lists exist to get the events below
                 OnDeviceListChange?.Invoke(this, EventArgs.Empty);
                 OnCallQueueListValueChange?.Invoke(this, EventArgs.Empty);
                 OnActiveCallListValueChange?.Invoke(this, EventArgs.Empty);
                 OnActiveVideoFeedChange?.Invoke(this, EventArgs.Empty);
-                OpenPopupWindow();
                 ClosePopupWindow();
             }
             catch (Exception exe)
@@ -585,14 +585,15 @@ namespace BraraFen.AlphaCom
         }
 
         /// <summary>
-        /// Shows the call popup when it is enabled; the content is made on the first show.
+        /// Shows the call popup when it is enabled; the content is made on the first show, before
+        /// this returns.
         /// </summary>
         public void OpenPopupWindow()
         {
             if (!Operator.Confguration.EnablePopupWindow || (ActiveCalls.Count == 0 && CallQueue.Count == 0))
                 return;
 
-            _popupWindow.Dispatcher.BeginInvoke(new Action(() =>
+            _popupWindow.Dispatcher.Invoke(() =>
             {
                 if (_popupWindow.Content == null)
                 {
@@ -604,7 +605,7 @@ namespace BraraFen.AlphaCom
                 }
                 if (!_popupWindow.IsVisible)
                     _popupWindow.Show();
-            }));
+            });
         }
 
         /// <summary>

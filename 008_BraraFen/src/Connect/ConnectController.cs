@@ -437,10 +437,12 @@ namespace BraraFen.Connect
             if (!isConnected) // is connection unmade
             {
                 IsConnected = false; // Set property is connected to false because connection is unmade
+                // While the reconnection timer runs, a failed attempt only lets its next tick try again.
+                if (_isTimerSet) { _isReconnecting = false; return; }
                 OnConnectChanged?.BeginInvoke(this, false, null, null); // Invoke the OnConnectChanged to false
-                // Reconnects synchronously on the event thread; Recconect calls Disconnect, which
-                // can raise this handler again, and the lock does not block a nested call on the
-                // same thread.
+                // The timer is set first, so when Recconect fails, the handler it raises again on
+                // this thread returns above.
+                SetReconnectionTimer();
                 Recconect(); 
             }
             else // is connection made
@@ -489,10 +491,11 @@ namespace BraraFen.Connect
         // In the case that wamp is not getting a connection upon connection or loss of connection this method is used to attempt to recconect after a certain time interval
         public void SetReconnectionTimer()
         {
-            // Each call creates a new timer without disposing the previous one, so every earlier
-            // timer keeps calling CheckConnection.
+            // A new timer does not dispose the previous one, so it is set only while _isTimerSet is
+            // false; CheckConnection clears it when it stops the timer.
             lock (_lockReconnectionTimerObject) // CRITCAL CODE SECTION, only one thread can set timers because of the shared thread timer object between server and client
             {
+                _isTimerSet = true;
                 _isReconnecting = false; // Set bool to false so that other upadate client events can not invoke a reconnect before timer is completed
                 TimerDebug = "Timer set count: " + _reconnectionTimerCounter++; OnDebugChanged?.Invoke(this, (Debug, null)); //DEBUGGING
                 // Ticks every 1000 ms until CheckConnection sees a live connection and stops the
@@ -544,11 +547,11 @@ namespace BraraFen.Connect
                         if (PingHost(Wamp.WampServerAddr))
                         {
                             // Once an attempt is started, later ticks do not start another until a
-                            // connection is seen or the timer is set again.
+                            // connection is seen or the attempt fails (the handler clears the flag).
                             if (!_isReconnecting)
                             {
-                                OpenConnection();
                                 _isReconnecting = true;
+                                OpenConnection();
                             }
                         }
                     }
