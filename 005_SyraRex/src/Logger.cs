@@ -58,7 +58,7 @@ namespace SyraRex
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create) + "/Dorterel/Print/";
+                return DorterelPrinter.GetDorterelPath();
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
