@@ -1229,26 +1229,20 @@ namespace BraraFen.Connect
             throw new NotSupportedException("CONNECT doesn't support group messages!");
         }
 
-        // Group messages are rows of the database; OnGroupsMsgUpdate tells the views to reload them.
+        // The message list is only opened on ALPHA COM (Groups casts to AlphaComControler).
         public void AddGroupMessage(GroupMessage groupMessage)
         {
-            DbContext.GroupMessages.Add(groupMessage);
-            DbContext.SaveChanges();
-            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            throw new NotSupportedException("CONNECT doesn't support group messages!");
         }
 
         public void UpdateGroupMessage(GroupMessage groupMessage)
         {
-            DbContext.GroupMessages.Update(groupMessage);
-            DbContext.SaveChanges();
-            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            throw new NotSupportedException("CONNECT doesn't support group messages!");
         }
 
         public void RemoveGroupMessage(GroupMessage groupMessage)
         {
-            DbContext.GroupMessages.Remove(groupMessage);
-            DbContext.SaveChanges();
-            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            throw new NotSupportedException("CONNECT doesn't support group messages!");
         }
         #endregion
     }
