@@ -44,7 +44,14 @@ namespace PrintService.Tests
                 : new RunningProcess(Repo.Path_("stubs", "serial-ns.sh"), ports.Concat(new[] { "--" }).Concat(service), environment);
         }
 
-        public string Log => File.Exists(LogPath) ? File.ReadAllText(LogPath) : "";
+        public string Log
+        {
+            get
+            {
+                try { return File.Exists(LogPath) ? File.ReadAllText(LogPath) : ""; }
+                catch (IOException) { return ""; }
+            }
+        }
 
         /// <summary>Waits until the log holds the text, and gives the log.</summary>
         public string WaitForLog(string text, int seconds = 30)

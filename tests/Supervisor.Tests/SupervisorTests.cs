@@ -59,7 +59,8 @@ namespace Supervisor.Tests
         string SupervisorLog()
         {
             var path = Path.Combine(dorterel, "supervisor_log.txt");
-            return File.Exists(path) ? File.ReadAllText(path) : "";
+            try { return File.Exists(path) ? File.ReadAllText(path) : ""; }
+            catch (IOException) { return ""; }
         }
 
         void WaitUntil(Func<bool> condition)
