@@ -117,6 +117,7 @@ namespace ZenreMex.Zap.Client
 				return;
 			}
 
+			bool endListen = false;
 			try
 			{
 				StreamReader sr = new StreamReader(_ZAP_NetStream, _messageEncoding);
@@ -124,7 +125,6 @@ namespace ZenreMex.Zap.Client
 				// Raised on the listener thread, so handlers run off the caller's thread.
 				OnZAP_NetClientConnectionUp?.Invoke();
 
-				bool endListen = false;
 				string received = string.Empty;
 
 				while (IsConnected && !endListen)
@@ -198,10 +198,10 @@ namespace ZenreMex.Zap.Client
 					else
 					{
 						LogMan.Instance.Log("Exception catched in ZAP_TCPClient.Listen: line = se.ReadLine() returns null");
-						endListen = true;
 						statusMessage = "System Error: NULL string from stream";
 						OnZAP_NetClientConnectionDown?.Invoke(statusMessage);
 						StopListen();
+						endListen = true;
 					}
 				}
 			}
@@ -211,8 +211,8 @@ namespace ZenreMex.Zap.Client
 			}
 			LogMan.Instance.Log("Stopped Listening...");
 			// _aborting is set only by AbortThread, so a normal end of the loop reports the link
-			// as down and closes the socket.
-			if (!_aborting) // Don't need to call this when host app explicitly calling abort.
+			// as down and closes the socket, unless the loop already did so on a closed stream.
+			if (!_aborting && !endListen) // Don't need to call this when host app explicitly calling abort.
 			{
 				statusMessage = "ZAP_TCPClient.Listen has been aborted";
 				OnZAP_NetClientConnectionDown?.Invoke(statusMessage);
@@ -252,14 +252,15 @@ namespace ZenreMex.Zap.Client
 		// Stop and close socket connection completely.
 		internal override void StopListen()
 		{
-			// The stream and client are closed only while connected; the references are cleared in
-			// every case, so a later StartListening creates a fresh TcpClient.
-			if (IsConnected)
+			// The stream and client are closed whenever a client is held, also after SafeStopListen has
+			// cleared the flag; the references are cleared in every case, so a later StartListening
+			// creates a fresh TcpClient.
+			if (_tcpClient != null)
 			{
 				try
 				{
 					LogMan.Instance.Log("ZAP_NetTCPClient: ZAP_NetStream.Close() called.");
-					_ZAP_NetStream.Close();
+					_ZAP_NetStream?.Close();
 				}
 				catch (Exception e)
 				{
@@ -317,9 +318,11 @@ namespace ZenreMex.Zap.Client
 
 			// Returns false without sending when no stream is open; an exception from the write
 			// itself reaches the caller.
-			if (_ZAP_NetStream != null && _ZAP_NetStream.CanWrite)
+			// The field is read once, as the listener thread may clear it in StopListen meanwhile.
+			NetworkStream stream = _ZAP_NetStream;
+			if (stream != null && stream.CanWrite)
 			{
-				_ZAP_NetStream.Write(buf, 0, buf.Length);
+				stream.Write(buf, 0, buf.Length);
 				LogMan.Instance.Log("PC->IC-Edge: " + cmd);
 				success = true;
 			}
