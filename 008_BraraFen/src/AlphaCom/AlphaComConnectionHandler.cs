@@ -42,12 +42,14 @@ namespace BraraFen.AlphaCom
         /// </summary>
         public void StartReconnection()
         {
-            // Disposes any previous token source before a new one replaces it.
+            // Cancels and disposes any previous token source before a new one replaces it, so an
+            // earlier loop still waiting between attempts ends; the new loop gets all five attempts.
             Dispose();
 
             lock (threadSafetyLock)
             {
                 _cancellationTokenSource = new CancellationTokenSource();
+                _retryCount = 0;
 
                 Controler.IsReconnecting = true;
                 bool wasConnected = Controler.Client.IsConnected;
@@ -65,7 +67,8 @@ namespace BraraFen.AlphaCom
         /// <param name="wasConnected">Act upon this</param>
         private async void ReconnectAsync(CancellationToken cancellationToken, bool wasConnected)
         {
-            // The loop also ends if another caller clears IsReconnecting, or after five attempts.
+            // The loop also ends if another caller clears IsReconnecting, after five attempts, or
+            // when it is cancelled while waiting between attempts.
             while (Controler.IsReconnecting && _retryCount < _maxRetries)
             {
                 try
@@ -100,12 +103,21 @@ namespace BraraFen.AlphaCom
                 // 2000 ms, 2 waits 4000, 3 waits 8000, and 4 onward are capped at 10000 instead of
                 // 16000.
                 int delay = Math.Min(_maxRetryCount, (int)Math.Pow(2, _retryCount) * 1000); // Exponential backoff
-                await Task.Delay(delay, cancellationToken);
+                try
+                {
+                    await Task.Delay(delay, cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    // Stopped, or replaced by a new reconnection that now owns the state.
+                    return;
+                }
             }
 
-            // Disconnection is reported only if the client was down at start and the attempt limit
-            // was not reached.
-            if (!wasConnected && _retryCount < _maxRetries)
+            // Once the attempts are used up reconnection gives up, so a later connect or lost link
+            // is handled again; disconnection is reported if the client was down at start.
+            Controler.IsReconnecting = false;
+            if (!wasConnected && _retryCount >= _maxRetries)
             {
                 Controler.OnConnectChanged?.Invoke(this, false); // Notify disconnection
             }
@@ -119,15 +131,18 @@ namespace BraraFen.AlphaCom
         /// </summary>
         public void StopReconnection()
         {
+            Controler.IsReconnecting = false;
             _cancellationTokenSource?.Cancel();
         }
 
         /// <summary>
-        /// Disposes the cancellation token source.
+        /// Cancels any reconnection still waiting between attempts and disposes its token source.
         /// </summary>
         public void Dispose()
         {
+            _cancellationTokenSource?.Cancel();
             _cancellationTokenSource?.Dispose();
+            _cancellationTokenSource = null;
         }
     }
 }
