@@ -14,7 +14,7 @@ namespace BraraFen.Tools
     {
         private readonly Task _writerTask;
         private readonly object _lock = new object();
-        private readonly Queue<string> _writeQueue = new Queue<string>();
+        private readonly Queue<(string path, string text)> _writeQueue = new Queue<(string path, string text)>();
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
         private bool _disposed = false;
         private string folderPath = "";
@@ -34,8 +34,7 @@ namespace BraraFen.Tools
         {
             // Store files in the Local Application Data folder
             folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selrevel Call Handler");
-            // The target path is per instance and taken from the last WriteToFile call. Every
-            // queued line goes to that file.
+            // Each queued line keeps the file it was written for.
             filePath = Path.Combine(folderPath, filename);
 
             // Create the folder if it doesn't exist
@@ -43,7 +42,7 @@ namespace BraraFen.Tools
 
             lock (_lock)
             {
-                _writeQueue.Enqueue(text);
+                _writeQueue.Enqueue((filePath, text));
             }
         }
 
@@ -56,11 +55,12 @@ namespace BraraFen.Tools
             while (!cancellationToken.IsCancellationRequested)
             {
                 string? text = null;
+                string path = "";
                 lock (_lock)
                 {
                     if (_writeQueue.Count > 0)
                     {
-                        text = _writeQueue.Dequeue();
+                        (path, text) = _writeQueue.Dequeue();
                     }
                 }
 
@@ -68,7 +68,7 @@ namespace BraraFen.Tools
                 {
                     try
                     {
-                        File.AppendAllText(filePath, text + Environment.NewLine);
+                        File.AppendAllText(path, text + Environment.NewLine);
                     }
                     catch (Exception ex)
                     {
@@ -85,15 +85,16 @@ namespace BraraFen.Tools
             while (_writeQueue.Count > 0)
             {
                 string? text;
+                string path;
                 lock (_lock)
                 {
-                    text = _writeQueue.Dequeue();
+                    (path, text) = _writeQueue.Dequeue();
                 }
                 if (text != null)
                 {
                     try
                     {
-                        File.AppendAllText(filePath, text + Environment.NewLine);
+                        File.AppendAllText(path, text + Environment.NewLine);
                     }
                     catch (Exception ex)
                     {
