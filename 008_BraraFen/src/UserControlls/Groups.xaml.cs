@@ -101,11 +101,18 @@ namespace BraraFen.UserControlls
         /// <summary>
         /// Handle group call event.
         /// Open Popup window if group call is incoming. 
+        /// Raised on the client's thread, it is handled on the UI thread, where the groups and the
+        /// list live.
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="parameter"></param>
         private void HandleGroupCallChange(object sender, Stentofon.AlphaCom.AlphaNet.Messages.CustomParameter parameter)
         {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.BeginInvoke((Action)(() => HandleGroupCallChange(sender, parameter)));
+                return;
+            }
 
             string DirNo_A = parameter.DirectoryNumberA.GetDirNo();
             string DirNo_B = parameter.DirectoryNumberB.GetDirNo();
@@ -252,6 +259,9 @@ namespace BraraFen.UserControlls
 
         }
 
+        // The M key presses and releases, chained so they reach the controller in click order.
+        private Task _mKeyTask = Task.CompletedTask;
+
         /// <summary>
         /// Pressing and releasing the button map to key down and key up, so a mouse-up that lands
         /// outside the button can leave the key held down.
@@ -259,13 +269,13 @@ namespace BraraFen.UserControlls
         private void btn_M_MouseDown(object sender, MouseButtonEventArgs e)
         {
             string operatorDirno = ControlerMaper.Controler.OperatorDirNo;
-            Task.Run(() => ControlerMaper.Controler.M_Key_Press(operatorDirno, true));
+            _mKeyTask = _mKeyTask.ContinueWith(_ => ControlerMaper.Controler.M_Key_Press(operatorDirno, true));
         }
 
         private void btn_M_MouseUp(object sender, MouseButtonEventArgs e)
         {
             string operatorDirno = ControlerMaper.Controler.OperatorDirNo;
-            Task.Run(() => ControlerMaper.Controler.M_Key_Press(operatorDirno, false));
+            _mKeyTask = _mKeyTask.ContinueWith(_ => ControlerMaper.Controler.M_Key_Press(operatorDirno, false));
         }
 
 
