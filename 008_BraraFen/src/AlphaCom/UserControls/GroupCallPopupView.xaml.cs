@@ -56,9 +56,9 @@ namespace BraraFen.AlphaCom.UserControls
             _viewModel.Mute = !_viewModel.Mute;
 
             string _opDirno = ControlerMaper.Controler.OperatorDirNo;
-            // The closure reads Mute when the task runs, so a fast second click can send the later
-            // value twice.
-            Task.Run(() => ControlerMaper.Controler.M_Key_Press(_opDirno,_viewModel.Mute));
+            // Mute is read now, so each click sends the value it set.
+            bool mute = _viewModel.Mute;
+            Task.Run(() => ControlerMaper.Controler.M_Key_Press(_opDirno, mute));
 
             DataContext = _viewModel;
         }

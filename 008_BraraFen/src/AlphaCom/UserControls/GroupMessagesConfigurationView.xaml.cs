@@ -30,9 +30,7 @@ namespace BraraFen.AlphaCom.UserControls
             GroupMessage newMessage = new GroupMessage() { Name = NameTextBox.Text, AlphaNetID = AlphaNetIDTextBox.Text };
 
             groupMessages.Add(newMessage);
-            // Looks the record up by name, so with a duplicate name the first matching item is
-            // what gets stored, not necessarily the new one.
-            _controler.AddGroupMessage(groupMessages.First(x=> x.Name == newMessage.Name));
+            _controler.AddGroupMessage(newMessage);
 
             // Clear the TextBoxes
             NameTextBox.Clear();

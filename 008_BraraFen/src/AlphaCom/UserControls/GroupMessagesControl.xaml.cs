@@ -128,8 +128,8 @@ namespace BraraFen.AlphaCom.UserControls
             public GroupMessageViewModel()
             {
                 Interfaces.IControler controler = ControlerMaper.Controler;
-                // Subscribes to a controller event with no matching unsubscribe, so the view model
-                // stays referenced by the controller.
+                // Subscribes to a controller event; the control unsubscribes while it is unloaded
+                // (Follow), so a closed panel is not kept by the controller.
                 controler.OnGroupsMsgUpdate += HandleGroupMsgUpdate;
             }
 
@@ -140,6 +140,15 @@ namespace BraraFen.AlphaCom.UserControls
 
                 Interfaces.IControler controler = ControlerMaper.Controler;
                 controler.OnGroupsMsgUpdate += HandleGroupMsgUpdate;
+            }
+
+            /// <summary>
+            /// Hooks HandleGroupMsgUpdate once (true) or unhooks it (false).
+            /// </summary>
+            public void Follow(bool follow)
+            {
+                ControlerMaper.Controler.OnGroupsMsgUpdate -= HandleGroupMsgUpdate;
+                if (follow) ControlerMaper.Controler.OnGroupsMsgUpdate += HandleGroupMsgUpdate;
             }
             private void HandleGroupMsgUpdate(object sender, object msg)
             {
@@ -160,8 +169,7 @@ namespace BraraFen.AlphaCom.UserControls
             }
         }
         /// <summary>
-        /// With this constructor _group stays null, and the play button handler reads _group.Name
-        /// when logging.
+        /// With this constructor _group stays null, so the play and stop buttons do nothing.
         /// </summary>
         public GroupMessagesControl()
         {
@@ -181,6 +189,8 @@ namespace BraraFen.AlphaCom.UserControls
             }
 
             Loaded += _window_Loaded;
+            Loaded += (s, e) => (DataContext as GroupMessageViewModel)?.Follow(true);
+            Unloaded += (s, e) => (DataContext as GroupMessageViewModel)?.Follow(false);
         }
 
         private void _window_Loaded(object sender, RoutedEventArgs e)
@@ -196,8 +206,8 @@ namespace BraraFen.AlphaCom.UserControls
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // Only acts on the ALPHA COM platform, because the controller is then cast to
-                // AlphaComControler.
-                if (ControlerMaper.Controler.PlatformName == "ALPHA COM")
+                // AlphaComControler, and only for a group.
+                if (_group != null && ControlerMaper.Controler.PlatformName == "ALPHA COM")
                 {
                     bool inf = (bool)RepeatCheckBox.IsChecked;
                     int rep = 0;
@@ -225,7 +235,7 @@ namespace BraraFen.AlphaCom.UserControls
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (ControlerMaper.Controler.PlatformName == "ALPHA COM")
+                if (_group != null && ControlerMaper.Controler.PlatformName == "ALPHA COM")
                 {
                     bool inf = (bool)RepeatCheckBox.IsChecked;
                     int rep = 0;
@@ -262,15 +272,14 @@ namespace BraraFen.AlphaCom.UserControls
 
         private void btn_Configure_Click(object sender, RoutedEventArgs e)
         {
-            // Placed at the right edge of the work area, offset by this control's width, not the
-            // new window's.
+            // Placed at the right edge of the work area, offset by the new window's width.
             Window GroupMessagesConfigurationWindow = new Window
             {
                 Content = new GroupMessagesConfigurationView(),
                 Height = 330,
                 Width = 625,
                 WindowStartupLocation = WindowStartupLocation.Manual,
-                Left = SystemParameters.WorkArea.Right - this.Width,
+                Left = SystemParameters.WorkArea.Right - 625,
                 ResizeMode = ResizeMode.NoResize,
                 Title = "Selrevel Group Message Configuration",
                 BorderThickness = new Thickness(1, 0, 1, 1),
