@@ -35,13 +35,19 @@ namespace BraraFen.UserControlls
         #region Constructor
 
         /// <summary>
-        /// Fills the header from the shared controller. When it is not connected yet, it hooks the
-        /// controller events and then opens the connection, so the first connect is reported
-        /// through HandleConnectionChange_Client.
+        /// Fills the header from the shared controller and hooks its events. When it is not
+        /// connected yet, it then opens the connection, so the first connect is reported through
+        /// HandleConnectionChange_Client.
         /// </summary>
         public MainView()
         {
             InitializeComponent();
+
+            // These are plain assignments, not +=, so each new MainView replaces the handlers of
+            // any earlier one.
+            controler.OnOperatorDirNoChange = new EventHandler(HandleOperatorDirNoChange);
+            controler.OnConnectChanged = new EventHandler<bool>(HandleConnectionChange_Client);
+            controler.OnError = new EventHandler<string>(HandleOnErrorEvent);
 
             if (controler.IsConnected)
             {
@@ -55,12 +61,6 @@ namespace BraraFen.UserControlls
                 lblConnectionStatus.Text = "Not Connected!";
                 lblConnectionStatus.Foreground = Brushes.Red;
 
-                // These are plain assignments, not +=, so each new MainView replaces the handlers
-                // of any earlier one. They are only set when the view is created while
-                // disconnected.
-                controler.OnOperatorDirNoChange = new EventHandler(HandleOperatorDirNoChange);
-                controler.OnConnectChanged = new EventHandler<bool>(HandleConnectionChange_Client);
-                controler.OnError = new EventHandler<string>(HandleOnErrorEvent);
                 controler.OpenConnection();
             }
 

@@ -22,7 +22,7 @@ namespace BraraFen.UserControlls
 
         /// <summary>
         /// Follows the same shared controller as MainView. Both feed events are subscribed in the
-        /// constructor and never removed.
+        /// constructor and removed by Dispose.
         /// </summary>
         private IControler controler = ControlerMaper.Controler;
         /// <summary>
@@ -155,7 +155,7 @@ namespace BraraFen.UserControlls
                 else
                 {
                     // With no cameras, the viewer is reinitialised with a null CameraFQID. Any
-                    // exception here is swallowed by the empty catch.
+                    // exception here is logged by the catch below.
                     _videoBox.Dispatcher.Invoke(() =>
                     {
                         _videoBox.Disconnect();
@@ -168,7 +168,12 @@ namespace BraraFen.UserControlls
                     });
                 }
             }
-            catch (Exception) { }
+            catch (Exception exe)
+            {
+                Task.Run(async () => await ControlerMaper.Controler.ErrorLogger.LogMessage(ErrorLogger.LogLevel.Error, exe.Message, exe));
+                if (controler.DisplayErrorMessages)
+                    MessageBox.Show(exe.Message);
+            }
         }
 
         /// <summary>
@@ -205,7 +210,12 @@ namespace BraraFen.UserControlls
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception exe)
+            {
+                Task.Run(async () => await ControlerMaper.Controler.ErrorLogger.LogMessage(ErrorLogger.LogLevel.Error, exe.Message, exe));
+                if (controler.DisplayErrorMessages)
+                    MessageBox.Show(exe.Message);
+            }
         }
  
 
@@ -239,8 +249,7 @@ namespace BraraFen.UserControlls
             return returnList;
         }
         /// <summary>
-        /// An item reporting no children yields an empty list even if it is a camera. Because of
-        /// the reassignment from Getchilldren, the item itself is never in the result.
+        /// An item reporting no children yields an empty list even if it is a camera.
         /// </summary>
         public List<Item> GetCameras(Item oItem)
         {
@@ -249,7 +258,7 @@ namespace BraraFen.UserControlls
             {
                 if (oItem.FQID.Kind == Kind.Camera && oItem.FQID.FolderType == FolderType.No)
                     returnList.Add(oItem);
-                returnList = Getchilldren(oItem.GetChildren());
+                returnList.AddRange(Getchilldren(oItem.GetChildren()));
             }
             return returnList;
         }
@@ -258,6 +267,8 @@ namespace BraraFen.UserControlls
         {
             try
             {
+                controler.OnActiveVideoFeedChange -= HandleVideoFeedChange;
+                controler.OnManualVideoFeedChange -= HandleManualVideoFeedChange;
                 Disconnect();
             }
             catch(Exception exe)
