@@ -129,11 +129,14 @@ namespace BraraFen.ZenreMex
         {
             try
             {
-                var activeCalls = _callElementList.Find(x => x.from_dirno.Equals(OperatorDirNo) && x.to_dirno.Equals("84"));
-                if (_client != null && activeCalls != null)
+                lock (_publicData)
                 {
-                    var zapMessage = _client.ZAP_HangUp(activeCalls.call_id);
-                    _client.SendMessage(zapMessage);
+                    var activeCalls = _callElementList.Find(x => x.from_dirno.Equals(OperatorDirNo) && x.to_dirno.Equals("84"));
+                    if (_client != null && activeCalls != null)
+                    {
+                        var zapMessage = _client.ZAP_HangUp(activeCalls.call_id);
+                        _client.SendMessage(zapMessage);
+                    }
                 }
             }
             catch (Exception e) 
@@ -535,8 +538,8 @@ namespace BraraFen.ZenreMex
 
         /// <summary>
         /// The state argument is not used. The timer is re-armed before the reconnect attempt, so a
-        /// failed or silent attempt is retried every 5 s until Handle_OnTCPConnectionUp disposes
-        /// the timer.
+        /// failed or silent attempt is retried every 5 s until Handle_OnTCPConnectionUp or Dispose
+        /// disposes the timer.
         /// </summary>
         private void Handle_OnTCPConnectionDownTimeout(Object state)
         {
@@ -722,8 +725,9 @@ namespace BraraFen.ZenreMex
             //Remove call from queue
             CallQueue.Remove(CallQueue.FirstOrDefault(x => x.dirno == callElement.from_dirno));
 
-            //Set UI ActiveFeed should clear
-            OnActiveVideoFeedChange?.Invoke(this, EventArgs.Empty);
+            //Set UI ActiveFeed should clear; queued on the window's dispatcher, since the feed
+            // handler waits on the UI thread and this runs under _publicData.
+            _popupWindow.Dispatcher.BeginInvoke(new Action(() => OnActiveVideoFeedChange?.Invoke(this, EventArgs.Empty)));
 
             //Close the popup window
             ClosePopupWindow();
@@ -805,6 +809,7 @@ namespace BraraFen.ZenreMex
         /// </summary>
         private void UpdateActiveCalls()
         {
+            var previousActiveCalls = ActiveCalls.ToList();
             ActiveCalls.Clear();
             foreach (var call in _callElementList)
             {
@@ -814,8 +819,8 @@ namespace BraraFen.ZenreMex
                     // any dirno that is not registered.
                     if (call.from_dirno == OperatorDirNo || call.to_dirno == OperatorDirNo)
                     {
-                        AddToActiveCalls(call.from_dirno);
-                        AddToActiveCalls(call.to_dirno);
+                        AddToActiveCalls(call.from_dirno, previousActiveCalls);
+                        AddToActiveCalls(call.to_dirno, previousActiveCalls);
                     }
                 }
             }
@@ -826,7 +831,7 @@ namespace BraraFen.ZenreMex
             ClosePopupWindow();
         }
 
-        private void AddToActiveCalls(string dirno)
+        private void AddToActiveCalls(string dirno, List<Device> previousActiveCalls)
         {
             var ele = RegisteredDevices.Find(dev => dev.dirno.Equals(dirno));
             if (ele != null)
@@ -848,21 +853,22 @@ namespace BraraFen.ZenreMex
                     CallQueue.Remove(CallQueue.FirstOrDefault(x => x.from_dirno == callEle.dirno));
                     ActiveCalls.Add(callEle);
 
-                    // Runs on every rebuild. LogCall suppresses only a matching row within 1 s, so
-                    // rebuilds further apart each write another answer row.
-                    LogCall(new CallLog()
-                    {
-                        Time = DateTime.Now,
-                        DeviceName = callEle.name,
-                        FromDirno = callEle.dirno,
-                        ToDirno = OperatorDirNo,
-                        AnsweredByDirno = OperatorDirNo,
-                        CallType = "call",
-                        State = callEle.state,
-                        Reason = "answer",
-                        sender = this,
-                        Location = callEle.location
-                    });
+                    // Only a device that was not active before this rebuild was just answered; one
+                    // already in a call gets no further answer row.
+                    if (!previousActiveCalls.Any(x => x.dirno == callEle.dirno))
+                        LogCall(new CallLog()
+                        {
+                            Time = DateTime.Now,
+                            DeviceName = callEle.name,
+                            FromDirno = callEle.dirno,
+                            ToDirno = OperatorDirNo,
+                            AnsweredByDirno = OperatorDirNo,
+                            CallType = "call",
+                            State = callEle.state,
+                            Reason = "answer",
+                            sender = this,
+                            Location = callEle.location
+                        });
 
                 }
             }
@@ -1201,6 +1207,13 @@ namespace BraraFen.ZenreMex
                 // dismiss window
                 _popupWindow.Close();
 
+                // A pending reconnect would build and connect a new client every 5 s.
+                if (tmr_HandleTCPConnectionDown != null)
+                {
+                    tmr_HandleTCPConnectionDown.Dispose();
+                    tmr_HandleTCPConnectionDown = null;
+                }
+
                 if (_client != null)
                 {
                     // Stop and dispose are wrapped separately so that a failing stop does not skip
@@ -1251,7 +1264,8 @@ namespace BraraFen.ZenreMex
 
         /// <summary>
         /// Shows the pop-up only when it is enabled and at least one call is active or queued. The
-        /// work runs synchronously on the window's dispatcher thread.
+        /// work is queued on the window's dispatcher thread without waiting, since callers hold
+        /// _publicData, which the UI thread takes to hang up.
         /// </summary>
         public void OpenPopupWindow()
         {
@@ -1261,7 +1275,7 @@ namespace BraraFen.ZenreMex
                 {
                     if ((ActiveCalls.Count > 0) || (CallQueue.Count > 0))
                     {
-                        _popupWindow.Dispatcher.Invoke(() =>
+                        _popupWindow.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             _popupWindow.Width = 400;
                             _popupWindow.Title = "Selrevel Call Handler";
@@ -1286,7 +1300,7 @@ namespace BraraFen.ZenreMex
                             {
                                 _popupWindow.Show();
                             }
-                        });
+                        }));
                     }
                 }
             }
@@ -1305,12 +1319,12 @@ namespace BraraFen.ZenreMex
         }
 
         /// <summary>
-        /// Hides the window only when both lists are empty. There is no try/catch here, so
-        /// exceptions reach the caller.
+        /// Hides the window only when both lists are empty, checked when the queued work runs on
+        /// the window's dispatcher; the caller does not wait for it, as in OpenPopupWindow.
         /// </summary>
         public void ClosePopupWindow()
         {
-            _popupWindow.Dispatcher.Invoke(() =>
+            _popupWindow.Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (ActiveCalls.Count == 0 && CallQueue.Count == 0)
                 {
@@ -1319,7 +1333,7 @@ namespace BraraFen.ZenreMex
                         _popupWindow.Hide();
                     }
                 }
-            });
+            }));
         }
 
         /// <summary>
