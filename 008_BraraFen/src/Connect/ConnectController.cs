@@ -652,6 +652,7 @@ namespace BraraFen.Connect
              }
              }catch(Exception exe)
              {
+                _isExecuting = false; // A failed pass lets the next tick try again
                 DeviceRetrievalTimerDebug = exe.ToString();OnDebugChanged?.Invoke(this, (Debug, null)); // DEBUGGING
                 Task.Run(async () => { await Controler.ErrorLogger.LogMessage(ErrorLogger.LogLevel.Error, exe.Message, exe); });
                 if (DisplayErrorMessages)
@@ -675,11 +676,11 @@ namespace BraraFen.Connect
         private void HandleCallStatusChangedEvent(object sender, Wamp.Client.WampClient.wamp_call_element call_Element) // These are call events from Wamp (Server Side Events)
         {
             // The flag drops any call event that arrives while another is still being handled,
-            // rather than queuing it; every exit path below has to clear it, or all later call
-            // events are ignored.
+            // rather than queuing it; the finally clears it on every exit, an exception included.
             if(!_isHandlingCallStatusChange)
             { 
             _isHandlingCallStatusChange = true; // While handling there could be a queued call event change waiting, so when this thread continues this returns to default false and the queued call event change can be handled
+            try {
 
                 if (RegisteredDevices.Count == 0) //If there are no registered devices end method
                 {
@@ -740,11 +741,10 @@ namespace BraraFen.Connect
 
             }
 
-            // The returned task is not awaited, so there is no delay before the video feed event
-            // is raised.
-            Task.Delay(500);
-            OnActiveVideoFeedChange?.Invoke(this, EventArgs.Empty);
+            // The video feed event is raised 500 ms later, without holding up this event thread.
+            Task.Delay(500).ContinueWith(t => OnActiveVideoFeedChange?.Invoke(this, EventArgs.Empty));
 
+            } finally { _isHandlingCallStatusChange = false; }
         }
 
         }
@@ -777,12 +777,13 @@ namespace BraraFen.Connect
                     break;
                 case "ended":
                 case "in_call":
-                    // Abandoned legs are only logged and stay in CallQueue; every other reason
-                    // removes the leg, and the removal closes the popup once both lists are empty.
+                    // Abandoned legs are logged; every leg is removed, and the removal closes the
+                    // popup once both lists are empty.
                     switch (callQueueElement.reason)
                     {
                         case "abandoned":
                                 LogCall(callQueueElement);
+                                RemoveFromQueuedCalls(callQueueElement);
                             break;
                             default:
                                 RemoveFromQueuedCalls(callQueueElement);
@@ -819,13 +820,14 @@ namespace BraraFen.Connect
                             }
                         }
                             
-                        // Exceptions from the hangup or the post only update CallHandlingDebug and
-                        // are neither logged nor shown.
+                        // Exceptions from the hangup or the post update CallHandlingDebug and are
+                        // logged.
                         Wamp.PostCalls(from_dir, to_dir, action);
                     }
                     catch (Exception e)
                     {
                         CallHandlingDebug = e.ToString();OnDebugChanged?.Invoke(this, (Debug,null)); // Debugging    
+                        Task.Run(async () => { await Controler.ErrorLogger.LogMessage(ErrorLogger.LogLevel.Error, e.Message, e); });
                     }
                 }
 
@@ -862,14 +864,13 @@ namespace BraraFen.Connect
                         if (callList != null)
                         {
                             Wamp.Client.WampClient.wamp_call_element activeCall = FindMatchingCall(callList, dirno);
-                            // Deletion is fire-and-forget; if no call matches, activeCall is null
-                            // and the exception is raised on the pool thread, not caught here.
-                            Task.Run(() => Wamp.DeleteCallId(activeCall.call_id));
+                            // Deletion is fire-and-forget, and only for a call that matches.
+                            if (activeCall != null) Task.Run(() => Wamp.DeleteCallId(activeCall.call_id));
                         }
                         if (queuedCalls != null)
                         {
                             Wamp.Client.WampClient.wamp_call_leg_element queuedCall = FindMatchingQueuedCall(queuedCalls, dirno);
-                            Task.Run(() => Wamp.DeleteCallId(queuedCall.call_id));
+                            if (queuedCall != null) Task.Run(() => Wamp.DeleteCallId(queuedCall.call_id));
                         }
 
                     }
@@ -1195,6 +1196,10 @@ namespace BraraFen.Connect
         #region Others
         public void Dispose() // This dispose method resets the timer, reconnecting and executing bools and releases the Wamp client
         {
+            // The timers are released; the cleared flags let the next connection events set new ones.
+            ReconnectionTimer?.Dispose();
+            DeviceRetrievalTimer?.Dispose();
+            DeviceRetrievalTimer = null;
             _isTimerSet = false;
             _isReconnecting = false;
             _isRegisteredDeviceTimerSet = false;
