@@ -449,9 +449,8 @@ namespace BraraFen.Connect
             await base.SaveChangesAsync();
         }        
         /// <summary>
-        /// Either path marks the whole configuration as modified or copies its values, then saves
-        /// at once; a config whose ID is not in the database leads to an update of zero rows and a
-        /// concurrency exception, which SaveChanges swallows.
+        /// A config whose ID is not in the database is added, one that is has its values copied,
+        /// then the changes are saved at once.
         /// </summary>
         public void AttachConfiguration(Models.Configuration config)
         {
@@ -462,7 +461,7 @@ namespace BraraFen.Connect
             {
                 // If not found in the local context, attach it as new
                 this.Configuration.Attach(config);
-                this.Entry(config).State = EntityState.Modified;
+                this.Entry(config).State = EntityState.Added;
             }
             else
             {
