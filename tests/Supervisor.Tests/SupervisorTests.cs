@@ -20,7 +20,7 @@ namespace Supervisor.Tests
         readonly string home = Directory.CreateTempSubdirectory("supervisor").FullName;
         readonly string dorterel;
         readonly Router router = new Router();
-        readonly RunningProcess supervisor;
+        RunningProcess supervisor;
 
         public SupervisorTests()
         {
@@ -39,14 +39,24 @@ namespace Supervisor.Tests
             File.WriteAllText(Path.Combine(dorterel, "print.cfg"), JsonConvert.SerializeObject(new { realm = "shop", portSpeed = 9600, authId = "printer" }));
             File.WriteAllLines(Path.Combine(dorterel, "log.txt"), new[] { "one", "two", "three" });
 
+            supervisor = StartSupervisor("0");
+        }
+
+        /// <summary>Starts the supervisor, its service manager taking the given seconds to stop the
+        /// print service, and waits until it has subscribed.</summary>
+        RunningProcess StartSupervisor(string stopSeconds)
+        {
+            File.Delete(Path.Combine(dorterel, "supervisor_log.txt"));
             supervisor = new RunningProcess("dotnet", new[] { Repo.Output("006_SupervisorService", "SupervisorService.dll") }, new Dictionary<string, string>
             {
                 ["HOME"] = home,
                 ["XDG_DATA_HOME"] = Path.Combine(home, ".local/share"),
                 ["PATH"] = Repo.Path_("stubs") + ":" + Environment.GetEnvironmentVariable("PATH"),
                 ["SC_EXE_LOG"] = Path.Combine(home, "sc.log"),
+                ["SERVICE_STOP_SECONDS"] = stopSeconds,
             });
             WaitUntil(() => SupervisorLog().Contains("Connected to realm: " + Topic));
+            return supervisor;
         }
 
         public void Dispose()
@@ -124,6 +134,15 @@ namespace Supervisor.Tests
             Assert.Equal("Running", Status());
             var log = SupervisorLog();
             Assert.True(log.IndexOf("Stopped print service.") >= 0 && log.IndexOf("Stopped print service.") < log.IndexOf("Started print service."), log);
+        }
+
+        [Fact]
+        public void Restart_WaitsForAServiceThatTakesLongToStop()
+        {
+            supervisor.Dispose();
+            supervisor = StartSupervisor("3");
+            Assert.Null(Send("restart-print-service")["error"]);
+            Assert.Equal("Running", Status());
         }
 
         [Fact]

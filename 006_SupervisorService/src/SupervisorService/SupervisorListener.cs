@@ -99,7 +99,7 @@ namespace SupervisorService
             if (controller.CanStop)
             {
                 controller.Stop();
-                Thread.Sleep(2000);
+                controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 Logger.LogEvent("Stopped print service.");
 
             }
