@@ -125,6 +125,7 @@ namespace SupervisorService
 
         public static void Stop()
         {
+            NetworkChange.NetworkAvailabilityChanged -= OnNetworkChanged;
             Disconnect();
         }
     }

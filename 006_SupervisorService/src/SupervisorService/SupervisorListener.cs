@@ -25,7 +25,7 @@ namespace SupervisorService
             var data = new Dictionary<string, object>();
             try
             {
-                var controller = new ServiceController(SupervisorConfig.Instance.PrintServiceName);
+                using var controller = new ServiceController(SupervisorConfig.Instance.PrintServiceName);
                 string action = formatter.Deserialize<string>(argumentsKeywords["action"]);
                 string requestId = formatter.Deserialize<string>(argumentsKeywords["requestId"]);
                 data["requestId"] = requestId;
@@ -159,7 +159,7 @@ namespace SupervisorService
 
         private void ExecuteCommand(string arguments)
         {
-            var process = new System.Diagnostics.Process();
+            using var process = new System.Diagnostics.Process();
             var startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
