@@ -168,16 +168,15 @@ namespace SyraRex
 
                     newJob = new EmptyJob(topicProxy.TopicUri);
                     newJob.Action = action;
-                    newJob.Id = formatter.Deserialize<string>(argumentsKeywords["requestId"]);
-                    newJob.Locale = formatter.Deserialize<string>(argumentsKeywords["locale"]);
-                    // Enqueued so OnJobDone has a head job to dequeue and publish; if another job
-                    // is still running, that one is dequeued instead.
-                    jobs.Enqueue(newJob);
+                    // Either key may be the one whose absence failed the creation.
+                    newJob.Id = argumentsKeywords.TryGetValue("requestId", out var requestId) ? formatter.Deserialize<string>(requestId) : null;
+                    newJob.Locale = argumentsKeywords.TryGetValue("locale", out var locale) ? formatter.Deserialize<string>(locale) : null;
                 }
 
                 Logger.LogError(ex);
 
-                OnJobDone(publishArgs);
+                // Not queued: a job still running stays at the head until its own OnJobDone.
+                OnJobDone(publishArgs, newJob);
 
                 return;
             }
@@ -220,16 +219,18 @@ namespace SyraRex
         }
 
         //unsubscribe from events and publish data
-        private void OnJobDone(Dictionary<string, object> publishArgs)
+        private void OnJobDone(Dictionary<string, object> publishArgs, Job failedJob = null)
         {
             //crucially, unsubscribe events but do not remove job from queue until all data is publish
             //not doing so will allow the client to create events while adding job results to this message
             PrinterCommand.CommandExecuted -= OnCommandExecuted;
 
             //remove current job from queue
-            Job currentJob = null;
-            // The dequeued job is the one that just ran, because ProcessJobs only peeks.
-            jobs.TryDequeue(out currentJob);
+            Job currentJob = failedJob;
+            // The dequeued job is the one that just ran, because ProcessJobs only peeks; a job
+            // whose creation failed was never queued.
+            if (currentJob == null)
+                jobs.TryDequeue(out currentJob);
 
             publishArgs["requestId"] = currentJob.Id;
             publishArgs["channel"] = currentJob.GetChannel();

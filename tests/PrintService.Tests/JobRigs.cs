@@ -75,6 +75,7 @@ namespace PrintService.Tests
         public readonly string Fm;
         public readonly FiscalPrinterProcess Printer;
         public string Topic => Serial.ToLowerInvariant();
+        public Router Router => router;
 
         public PrinterRig(Router router, string family)
         {

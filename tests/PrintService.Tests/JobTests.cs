@@ -191,6 +191,21 @@ namespace PrintService.Tests
             Assert.Equal(document, (string?)again.Event("transaction-complete")["documentName"]);
         }
 
+        [Fact]
+        public void Request_whose_job_cannot_be_created_fails_under_its_own_id_while_another_job_runs()
+        {
+            var rig = rigs["datecs"];
+            rig.Router.Request(rig.Topic, "raw-command", "datecs-long", new { commands = Enumerable.Repeat(new { code = 62, text = "" }, 60) });
+            rig.Router.WaitFor(rig.Topic, m => (string?)m["requestId"] == "datecs-long" && (string?)m["jobStatus"] == "progress");
+            // No locale, so no job is made of it.
+            rig.Router.Publish(rig.Topic, new { action = "printer-diagnostics", requestId = "datecs-no-locale", isService = false, shouldReturnLog = false });
+
+            var failed = rig.Router.Reply(rig.Topic, "datecs-no-locale");
+            Assert.Equal("failed", (string?)failed["jobStatus"]);
+            Assert.Contains("locale", (string)failed["errors"]![0]!);
+            Assert.Equal("done", (string?)rig.Router.Reply(rig.Topic, "datecs-long")["jobStatus"]);
+        }
+
         [Theory]
         [InlineData("datecs", "30:1,0000,1,")]
         [InlineData("xdatecs", "30:1\\t0000\\t1\\t\\t")]
