@@ -76,6 +76,8 @@ namespace PrintService.Tests
         public readonly FiscalPrinterProcess Printer;
         public string Topic => Serial.ToLowerInvariant();
         public Router Router => router;
+        /// <summary>The service's saved progress of this printer's receipts.</summary>
+        public string ReceiptLog => service.Folder + Serial + ".log";
 
         public PrinterRig(Router router, string family)
         {

@@ -192,6 +192,39 @@ namespace PrintService.Tests
         }
 
         [Fact]
+        public void Receipt_closed_before_its_document_name_was_read_is_not_printed_again_and_an_unreadable_log_is_kept()
+        {
+            var rig = rigs["datecs"];
+            string saved = File.Exists(rig.ReceiptLog) ? File.ReadAllText(rig.ReceiptLog) : "[]";
+            try
+            {
+                // Progress as a failed read of the document name leaves it: closed, no name yet.
+                var log = JArray.Parse(saved);
+                log.Add(JObject.FromObject(new
+                {
+                    TransactionId = "datecs-closed", IsReceiptOpen = true, IsReceiptClosed = true, IsDateTimeRetrieved = true,
+                    IsOperatorPrinted = true, ItemsPrinted = true, IsTotalCalculated = true, PrintedItemIndex = 1,
+                }));
+                File.WriteAllText(rig.ReceiptLog, log.ToString());
+
+                var result = rig.Run("record-purchase", Purchase("datecs-closed", false, Milk, Bread));
+                Assert.Equal("done", result.Status);
+                Assert.Equal(new[] { "5A", "3E", "71" }, result.Codes);
+                Assert.Matches(@"^\d+$", (string)result.Event("transaction-complete")["documentName"]!);
+
+                // A log cut short is not replaced by one holding only the new transaction.
+                string cut = File.ReadAllText(rig.ReceiptLog).TrimEnd().TrimEnd(']');
+                File.WriteAllText(rig.ReceiptLog, cut);
+                Assert.Equal("done", rig.Run("record-purchase", Purchase("datecs-after-cut", false, Bread)).Status);
+                Assert.Equal(cut, File.ReadAllText(rig.ReceiptLog));
+            }
+            finally
+            {
+                File.WriteAllText(rig.ReceiptLog, saved);
+            }
+        }
+
+        [Fact]
         public void Request_whose_job_cannot_be_created_fails_under_its_own_id_while_another_job_runs()
         {
             var rig = rigs["datecs"];

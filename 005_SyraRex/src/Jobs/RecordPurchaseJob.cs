@@ -44,9 +44,10 @@ namespace SyraRex.Jobs
             double totalReceiptAmount = info.Receipts.Sum(receipt => receipt.ModifiedPrice * receipt.Quantity);
 
             // If the saved state says open but the printer reports no open fiscal receipt, the
-            // saved progress is discarded and the receipt starts from scratch.
+            // saved progress is discarded and the receipt starts from scratch; a receipt saved as
+            // closed is not open on the printer either, and only its document name is fetched.
             PrinterInfo initialProbe = printerImpl.Probe();
-            if (printedReceipt.IsReceiptOpen && !initialProbe.IsFiscalReceiptOpen)
+            if (printedReceipt.IsReceiptOpen && !printedReceipt.IsReceiptClosed && !initialProbe.IsFiscalReceiptOpen)
             {
                 printedReceipt.Reset();
             }

@@ -73,19 +73,22 @@ namespace Library
 
         /// <summary>
         /// Replaces the entry with the same TransactionId, or appends one, dropping the oldest when
-        /// the log is exactly at ReceiptLogLength, so with a length of 10 the eleventh new
-        /// transaction evicts the first.
+        /// the log is at ReceiptLogLength, so with a length of 10 the eleventh new transaction
+        /// evicts the first. A log that cannot be read is left as it is and nothing is saved.
         /// </summary>
         public void Save()
         {
             List<PrintedReceiptInfo> log = ReadReceiptLog(printerSerialNumber);
+            if (log == null)
+            {
+                return;
+            }
 
             int index = log.FindIndex(r => r.TransactionId == TransactionId);
             if (index == -1)
             {
-                // Equality, not >=, so a log already longer than the limit keeps growing by one
-                // per new entry.
-                if (log.Count == PrintConfig.CurrentConfig.ReceiptLogLength)
+                // A log longer than the limit, e.g. after the limit was lowered, is cut back to it.
+                while (log.Count > 0 && log.Count >= PrintConfig.CurrentConfig.ReceiptLogLength)
                 {
                     log.RemoveAt(0);
                 }
@@ -117,8 +120,8 @@ namespace Library
         }
 
         /// <summary>
-        /// Returns an empty list when the file is missing, unreadable or deserializes to null, so
-        /// callers never get null.
+        /// Returns an empty list when the file is missing or deserializes to null, and null when it
+        /// cannot be read or parsed.
         /// </summary>
         static List<PrintedReceiptInfo> ReadReceiptLog(string printerSerialNumber)
         {
@@ -138,6 +141,7 @@ namespace Library
             catch (Exception e)
             {
                 Logger.LogError(e);
+                return null;
             }
 
             if (log == null)
@@ -158,7 +162,7 @@ namespace Library
         /// </summary>
         public static PrintedReceiptInfo Get(string transactionId, string printerSerialNumber)
         {
-            List<PrintedReceiptInfo> log = ReadReceiptLog(printerSerialNumber);
+            List<PrintedReceiptInfo> log = ReadReceiptLog(printerSerialNumber) ?? new List<PrintedReceiptInfo>();
             PrintedReceiptInfo info = log.Find(r => r.TransactionId == transactionId);
             if (info == null)
             {
