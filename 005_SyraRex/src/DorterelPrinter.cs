@@ -263,9 +263,19 @@ namespace SyraRex
 
 		public static Task ReconnectPrinters()
 		{
-			// Make sure that printers are refreshed from the start.
-			ClearSubscriptions();
-			return RefreshPorts();
+			// Checked and set under one lock (RefreshPorts sets the flag before its first await),
+			// so a refresh in progress keeps the lists it enumerates and no second one starts.
+			lock (subscriptions)
+			{
+				if (refreshingPrinters)
+				{
+					return Task.CompletedTask;
+				}
+
+				// Make sure that printers are refreshed from the start.
+				ClearSubscriptions();
+				return RefreshPorts();
+			}
 		}
 
 		/// <summary>
@@ -297,7 +307,12 @@ namespace SyraRex
 		/// </summary>
 		public static void Stop()
 		{
+			// Undoes what Run started, so no tick reconnects after the stop and Run can start again.
+			timer.Dispose();
+			DeviceConnectionListener.DeviceConnected -= OnDeviceConnected;
+			DeviceConnectionListener.DeviceDisconnected -= OnDeviceDisconnected;
 			Disconnect();
+			isRunning = false;
 		}
 
 		/// <summary>
