@@ -74,8 +74,8 @@ namespace SyraRex.Protocols.Daisy
 
         private Dictionary<int, string> daisyErrors = new Dictionary<int, string>();
         /// <summary>
-        /// Set when a refund receipt is opened; after that, every later Sale on this instance is
-        /// marked as a refund.
+        /// Set when a refund receipt is opened and cleared when a fiscal receipt is opened, so the
+        /// Sales in between are marked as refunds.
         /// </summary>
         public bool isRefund { get; set; }
         public DaisyProtocol(SerialPort port, string locale = "en")
@@ -173,6 +173,7 @@ namespace SyraRex.Protocols.Daisy
             // integer.
             string operatorPassword = args["operatorPassword"].ToString();
             string unp = CreateUnp(args);
+            isRefund = false;
 
             var command = new DaisyOpenFiscalReceiptCommand(this, int.Parse(args["operatorId"].ToString()), operatorPassword, unp);
             SendCommand(command);
@@ -191,6 +192,11 @@ namespace SyraRex.Protocols.Daisy
             return command;
         }
 
+        public override PrinterCommand OpenOldFiscalReceipt(Dictionary<string, object> args)
+        {
+            isRefund = false;
+            return base.OpenOldFiscalReceipt(args);
+        }
 
         /// <summary>
         /// Daisy has one report per kind, so the monthly report is the same as the yearly one.
