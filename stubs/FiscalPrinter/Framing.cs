@@ -243,9 +243,9 @@ namespace FiscalPrinter
 
     /// <summary>
     /// Status request: 09, answered 40 (ready). Request: 02 LEN SEQ CMD data CS(2) 0A,
-    /// LEN = 0x20 + 3 + data length, CS = XOR of LEN, SEQ, CMD and data as two characters
-    /// 0x30 + nibble. Data reply: same layout. Status reply: 06 SEQ STE1 STE2 CS(2) 0A, STE1 '0' or
-    /// '4' (fiscal receipt open) or '6' (non-fiscal receipt open), STE2 '0' or an error
+    /// LEN = 0x20 + 3 + data length, SEQ 0x20..0x7E, CS = XOR of LEN, SEQ, CMD and data as two
+    /// characters 0x30 + nibble. Data reply: same layout. Status reply: 06 SEQ STE1 STE2 CS(2) 0A,
+    /// STE1 '0' or '4' (fiscal receipt open) or '6' (non-fiscal receipt open), STE2 '0' or an error
     /// ('2' illegal command, '4' syntax error).
     /// </summary>
     public class TremolFraming : Framing
@@ -274,7 +274,7 @@ namespace FiscalPrinter
         protected override Frame Parse(byte[] bytes)
         {
             int end = bytes.Length - 3;
-            if (bytes[bytes.Length - 1] != 0x0A || !Checksum(bytes.Skip(1).Take(end - 1)).SequenceEqual(bytes.Skip(end).Take(2)))
+            if (bytes[bytes.Length - 1] != 0x0A || bytes[2] < 0x20 || bytes[2] > 0x7E || !Checksum(bytes.Skip(1).Take(end - 1)).SequenceEqual(bytes.Skip(end).Take(2)))
             {
                 return null;
             }

@@ -118,6 +118,11 @@ namespace PrintService.Tests
                 "tremol", "tremol-raw-command", "[{code: 104, text: ''}, {code: 96, text: ''}]",
                 new[] { "68:", "60:" }, new[] { @"^\d\d-\d\d-\d{4} \d\d:\d\d$", "^ZK123456;50123456$" }
             },
+            {
+                // 96 commands pass every sequence number the device takes (0x20..0x7E) and wrap.
+                "tremol", "tremol-raw-command", "[" + string.Join(", ", Enumerable.Repeat("{code: 96, text: ''}", 96)) + "]",
+                Enumerable.Repeat("60:", 96).ToArray(), new[] { "^ZK123456;50123456$" }
+            },
         };
 
         [Theory]

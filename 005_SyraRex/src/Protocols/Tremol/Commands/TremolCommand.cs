@@ -159,8 +159,8 @@ namespace SyraRex.Protocols.Tremol.Commands
 
         protected override uint GetMaxSequenceNumber()
         {
-            // The sequence number never goes above 0x9F.
-            return 0x9F;
+            // Sequence numbers run 0x20..0x7E.
+            return 0x7E;
         }
     }
 }
