@@ -201,7 +201,7 @@ namespace SyraRex.Protocols.Datecs
             // END and is never deserialized.
             if (b == ERROR)
             {
-                Logger.LogEvent(string.Format("{0} protocol: printer {1} returned error response byte for command {2}.", this.Name, this.PrinterInfo.SerialNumber, commandObject.CommandText));
+                Logger.LogEvent(string.Format("{0} protocol: printer {1} returned error response byte for command {2}.", this.Name, this.PrinterInfo?.SerialNumber, commandObject.CommandText));
             }
             else
             {

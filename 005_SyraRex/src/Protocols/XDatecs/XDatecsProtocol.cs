@@ -190,7 +190,7 @@ namespace SyraRex.Protocols.XDatecs
 
             if (b == NAK)
             {
-                Logger.LogEvent($"{this.Name} protocol: printer {this.PrinterInfo.SerialNumber} returned error response byte for command {commandObject.CommandText}.");
+                Logger.LogEvent($"{this.Name} protocol: printer {this.PrinterInfo?.SerialNumber} returned error response byte for command {commandObject.CommandText}.");
             }
             else
             {
