@@ -23,15 +23,14 @@ namespace SyraRex.Protocols.XDatecs.Commands
 		public override string GetData()
 		{
 			string direction = "0";
+			double? sum = amount;
 			if (amount < 0)
 			{
 				direction = "1";
-				// This rewrites the field itself, so a second call sends the positive amount with
-				// direction "0".
-				amount *= -1;
+				sum *= -1;
 			}
 			// A null amount leaves the amount field empty, and only the direction is sent.
-			var formattedAmount = amount != null ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", amount) : "";
+			var formattedAmount = sum != null ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", sum) : "";
 			var serialized = direction + "\t" + formattedAmount + "\t";
 			return serialized;
 		}
