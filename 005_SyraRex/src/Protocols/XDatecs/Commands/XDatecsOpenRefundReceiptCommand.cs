@@ -21,22 +21,19 @@ namespace SyraRex.Protocols.XDatecs.Commands
 		public override string GetData()
 		{
 			// docDateTime must be "yyyy-MM-dd HH:mm:ss", or ParseExact throws. The DST suffix
-			// follows the host's current local time, not the document time.
+			// follows the document time in the host's time zone.
 			DateTime docDateTime = DateTime.ParseExact(args["docDateTime"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 			string formattedDateTime;
 
-			var now = DateTime.Now;
-			var isDst = TimeZoneInfo.Local.IsDaylightSavingTime(now);
+			var isDst = TimeZoneInfo.Local.IsDaylightSavingTime(docDateTime);
 
 			if (isDst)
 			{
-				// Outside the quoted DST, format letters take values from the current culture, so
-				// the date separator can vary with the host locale.
-				formattedDateTime = docDateTime.ToString("dd-MM-yy HH:mm:ss DST");
+				formattedDateTime = docDateTime.ToString("dd-MM-yy HH:mm:ss DST", CultureInfo.InvariantCulture);
 			}
 			else
 			{
-				formattedDateTime = docDateTime.ToString("dd-MM-yy HH:mm:ss");
+				formattedDateTime = docDateTime.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
 			}
 
 			string reason = args["reason"].ToString();
