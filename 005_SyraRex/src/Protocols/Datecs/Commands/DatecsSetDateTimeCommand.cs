@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace SyraRex.Protocols.Datecs.Commands
 {
@@ -22,7 +23,7 @@ namespace SyraRex.Protocols.Datecs.Commands
         public override string GetData()
         {
             // Device format, e.g. "05-03-24 14:07:09"; HH gives a 24-hour clock.
-            return dateTime.ToString("dd-MM-yy HH:mm:ss");
+            return dateTime.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace SyraRex.Protocols.Tremol.Commands
 {
@@ -22,7 +23,7 @@ namespace SyraRex.Protocols.Tremol.Commands
         public override string GetData()
         {
             //format date and time as dd-MM-yy HH:mm:ss;
-            string formattedDate = dateTime.ToString("dd-MM-yy HH:mm:ss");
+            string formattedDate = dateTime.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
 
             return formattedDate;
         }

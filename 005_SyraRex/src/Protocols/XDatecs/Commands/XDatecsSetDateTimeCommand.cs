@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using SyraRex.lib;
 using SyraRex.lib.Utils;
 using Newtonsoft.Json;
@@ -23,9 +24,7 @@ namespace SyraRex.Protocols.XDatecs.Commands
 
 		public override string GetData()
 		{
-			// Formatted with the current culture, so the time separator can vary with the host
-			// locale.
-			return dateTime.ToString("dd-MM-yy HH:mm:ss") + "\t";
+			return dateTime.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture) + "\t";
 		}
 	}
 }
