@@ -21,7 +21,7 @@ namespace SyraRex.Protocols.Daisy.Commands
             // FormatException.
             var docDate = DateTime.ParseExact(args["docDateTime"].ToString(), "yyyy-MM-dd HH:mm:ss",
                 CultureInfo.InvariantCulture);
-            var docDateTime = docDate.ToString("dd-MM-yy HH:mm");
+            var docDateTime = docDate.ToString("dd-MM-yy HH:mm", CultureInfo.InvariantCulture);
 
             string reason = args["reason"].ToString();
             // Reason codes: cancel→0, accident→1, discount→2. Any other reason throws.

@@ -23,7 +23,7 @@ namespace SyraRex.Protocols.Datecs.Commands
         public override string GetData()
         {
             var dt = DateTime.ParseExact(args["docDateTime"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-            var dtStr = dt.ToString("ddMMyyHHmmss");
+            var dtStr = dt.ToString("ddMMyyHHmmss", CultureInfo.InvariantCulture);
             var reason = args["reason"].ToString();
 
             // Non-fiscal printers use digit reason codes, and fiscal printers use letters.

@@ -55,7 +55,7 @@ namespace SyraRex.Protocols.Eltrade.Commands
 
             // The date is sent as, for example, "2024-03-05T14:30:00". The input must be
             // "yyyy-MM-dd HH:mm:ss", or parsing throws.
-            list.AddRange(new[] {"S", fmNumber, reasonPrinter, docNum, parsedDate.ToString("yyyy-MM-ddTHH:mm:ss")});
+            list.AddRange(new[] {"S", fmNumber, reasonPrinter, docNum, parsedDate.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)});
 
             return list;
         }

@@ -27,7 +27,7 @@ namespace SyraRex.Protocols.Tremol.Commands
             //format date and time as dd-MM-yy HH:mm:ss;
             DateTime date = DateTime.ParseExact(args["docDateTime"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-            string formattedDate = date.ToString("dd-MM-yy HH:mm:ss");
+            string formattedDate = date.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
 
             string refundReasonPrinter = args["reason"].ToString();
 
