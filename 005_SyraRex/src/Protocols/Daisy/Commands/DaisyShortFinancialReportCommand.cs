@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using SyraRex.Protocols.Datecs.Commands;
 
 namespace SyraRex.Protocols.Daisy.Commands
@@ -20,7 +21,7 @@ namespace SyraRex.Protocols.Daisy.Commands
         public override string GetData()
         {
             var format = "ddMMyy";
-            return $"{start.ToString(format)},{end?.ToString(format)}";
+            return $"{start.ToString(format, CultureInfo.InvariantCulture)},{end?.ToString(format, CultureInfo.InvariantCulture)}";
         }
     }
 }

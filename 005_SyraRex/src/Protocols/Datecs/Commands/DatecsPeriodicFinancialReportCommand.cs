@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace SyraRex.Protocols.Datecs.Commands
 {
@@ -45,9 +46,9 @@ namespace SyraRex.Protocols.Datecs.Commands
                     format = "yy";
                 }
 
-                return start.ToString(format);
+                return start.ToString(format, CultureInfo.InvariantCulture);
             }
-            return $"{start.ToString(format)},{end.Value.ToString(format)}";
+            return $"{start.ToString(format, CultureInfo.InvariantCulture)},{end.Value.ToString(format, CultureInfo.InvariantCulture)}";
         }
     }
 }

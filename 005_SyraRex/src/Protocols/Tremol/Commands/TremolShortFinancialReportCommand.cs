@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace SyraRex.Protocols.Tremol.Commands
 {
@@ -33,7 +34,7 @@ namespace SyraRex.Protocols.Tremol.Commands
         public override string GetData()
         {
             // Sends, for example, "010324;310324" for the range 1 March 2024 to 31 March 2024.
-            return string.Format("{0};{1}", start.ToString("ddMMyy"), end.Value.ToString("ddMMyy"));
+            return string.Format("{0};{1}", start.ToString("ddMMyy", CultureInfo.InvariantCulture), end.Value.ToString("ddMMyy", CultureInfo.InvariantCulture));
         }
 
 

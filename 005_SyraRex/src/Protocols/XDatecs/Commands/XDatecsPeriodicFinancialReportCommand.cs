@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using SyraRex.lib;
 using SyraRex.lib.Utils;
 using Newtonsoft.Json;
@@ -36,7 +37,7 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			}
 			// Outside quotes, '-' is a literal in .NET format strings, so dates read like
 			// 05-03-24.
-			return detailed + "\t" +  start.ToString("dd-MM-yy") + "\t" + end.Value.ToString("dd-MM-yy") + "\t";
+			return detailed + "\t" +  start.ToString("dd-MM-yy", CultureInfo.InvariantCulture) + "\t" + end.Value.ToString("dd-MM-yy", CultureInfo.InvariantCulture) + "\t";
 			
 		}
 	}
