@@ -455,23 +455,44 @@ namespace BraraFen.AlphaCom
         // Group messages are rows of the database; OnGroupsMsgUpdate tells the views to reload them.
         public void AddGroupMessage(GroupMessage groupMessage)
         {
-            DbContext.GroupMessages.Add(groupMessage);
-            DbContext.SaveChanges();
-            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            try
+            {
+                DbContext.GroupMessages.Add(groupMessage);
+                DbContext.SaveChanges();
+                OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            }
+            catch (Exception exe)
+            {
+                ReportError(exe);
+            }
         }
 
         public void UpdateGroupMessage(GroupMessage groupMessage)
         {
-            DbContext.GroupMessages.Update(groupMessage);
-            DbContext.SaveChanges();
-            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            try
+            {
+                DbContext.GroupMessages.Update(groupMessage);
+                DbContext.SaveChanges();
+                OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            }
+            catch (Exception exe)
+            {
+                ReportError(exe);
+            }
         }
 
         public void RemoveGroupMessage(GroupMessage groupMessage)
         {
-            DbContext.GroupMessages.Remove(groupMessage);
-            DbContext.SaveChanges();
-            OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            try
+            {
+                DbContext.GroupMessages.Remove(groupMessage);
+                DbContext.SaveChanges();
+                OnGroupsMsgUpdate?.Invoke(this, groupMessage);
+            }
+            catch (Exception exe)
+            {
+                ReportError(exe);
+            }
         }
 
         /// <summary>

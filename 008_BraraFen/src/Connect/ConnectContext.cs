@@ -424,8 +424,7 @@ namespace BraraFen.Connect
             }
         }
         /// <summary>
-        /// Errors are swallowed and 0 is returned, so a failed save looks the same as saving
-        /// nothing.
+        /// Errors are logged, and shown when error messages are on, then passed on to the caller.
         /// </summary>
         public override int SaveChanges()
         {
@@ -437,7 +436,7 @@ namespace BraraFen.Connect
             {
                 Task.Run(async () => await ControlerMaper.Controler.ErrorLogger?.LogMessage(ErrorLogger.LogLevel.Error, exe.Message, exe));
                 if (ControlerMaper.Controler.DisplayErrorMessages) { MessageBox.Show(exe.Message); }
-                return 0;
+                throw;
             }
         }        
         /// <summary>
