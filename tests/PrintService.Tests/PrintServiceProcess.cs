@@ -37,7 +37,7 @@ namespace PrintService.Tests
 
         public void Start(params string[] ports)
         {
-            var service = new[] { "dotnet", Repo.Output("003_WindowsService", "PrintService.dll") };
+            var service = new[] { "dotnet", Repo.Output("WindowsService", "PrintService.dll") };
             var environment = new Dictionary<string, string> { ["HOME"] = Home, ["XDG_DATA_HOME"] = Home + "/.local/share" };
             process = ports.Length == 0
                 ? new RunningProcess(service[0], service.Skip(1), environment)

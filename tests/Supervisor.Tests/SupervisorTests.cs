@@ -47,7 +47,7 @@ namespace Supervisor.Tests
         RunningProcess StartSupervisor(string stopSeconds)
         {
             File.Delete(Path.Combine(dorterel, "supervisor_log.txt"));
-            supervisor = new RunningProcess("dotnet", new[] { Repo.Output("006_SupervisorService", "SupervisorService.dll") }, new Dictionary<string, string>
+            supervisor = new RunningProcess("dotnet", new[] { Repo.Output("SupervisorService", "SupervisorService.dll") }, new Dictionary<string, string>
             {
                 ["HOME"] = home,
                 ["XDG_DATA_HOME"] = Path.Combine(home, ".local/share"),

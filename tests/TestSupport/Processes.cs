@@ -26,7 +26,7 @@ namespace TestSupport
             return dir.FullName;
         }
 
-        /// <summary>The built file of a project, e.g. Output("003_WindowsService", "PrintService.dll").</summary>
+        /// <summary>The built file of a project, e.g. Output("WindowsService", "PrintService.dll").</summary>
         public static string Output(string projectFolder, string file)
         {
             return Path.Combine(Root, projectFolder, "bin", Configuration, "net10.0", file);
