@@ -138,7 +138,7 @@ namespace com.selrevel.intercom.vspulse.util.json
     /// </summary>
     public class Out
     {
-        public Get @get { get; set; }
+        public Get get { get; set; }
         public RequestLicense request_license { get; set; }
         public CallSetup call_setup { get; set; }
         public Subscribe subscribe { get; set; }
