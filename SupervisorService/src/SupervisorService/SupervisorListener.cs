@@ -48,7 +48,7 @@ namespace SupervisorService
                 else if (action == "get-print-service-status")
                 {
                     data["printServiceStatus"] = controller.Status.ToString();
-                    data["printServiceVersion"] = getPrintServiceVersion();
+                    data["printServiceVersion"] = GetPrintServiceVersion();
                 }
                 else if (action == "get-print-service-config")
                 {
@@ -84,14 +84,14 @@ namespace SupervisorService
             await PublishMessage(data);
         }
 
-        private string getPrintServiceVersion()
+        private string GetPrintServiceVersion()
         {
-            string zipPath = DorterelPrinter.GetDorterelPath() + "bin/PrintService.exe";
-            if (!File.Exists(zipPath))
+            string executablePath = DorterelPrinter.GetDorterelPath() + "bin/PrintService.exe";
+            if (!File.Exists(executablePath))
             {
                 return "not installed";
             }
-            return File.GetLastWriteTime(zipPath).ToString("dd.MM.yyyy HH:mm");
+            return File.GetLastWriteTime(executablePath).ToString("dd.MM.yyyy HH:mm");
         }
 
         private void StopService(ServiceController controller)
@@ -189,16 +189,16 @@ namespace SupervisorService
 
         private void InstallNewService(string archivePath)
         {
-            string tempPath = DorterelPrinter.GetDorterelPath() + "bin";
-            if (Directory.Exists(tempPath))
+            string binFolder = DorterelPrinter.GetDorterelPath() + "bin";
+            if (Directory.Exists(binFolder))
             {
-                Directory.Delete(tempPath, true);
+                Directory.Delete(binFolder, true);
             }
             string serviceName = SupervisorConfig.Instance.PrintServiceName;
 
-            ZipFile.ExtractToDirectory(archivePath, tempPath);
+            ZipFile.ExtractToDirectory(archivePath, binFolder);
 
-            string servicePath = FindServiceExecutable(tempPath);
+            string servicePath = FindServiceExecutable(binFolder);
 
             string createCommand = $"create {serviceName} binPath= \"{servicePath}\" start=\"auto\"";
             ExecuteCommand(createCommand);
