@@ -214,8 +214,7 @@ namespace SupervisorService
 
         private Task<long?> PublishMessage(Dictionary<string, object> data)
         {
-            var publishTask = topicProxy.Publish(new PublishOptions(), new object[] { }, data);
-            return publishTask;
+            return topicProxy.Publish(new PublishOptions(), new object[] { }, data);
         }
 
         private Task<long?> PublishMessage(string messageName, string messageValue, string action)
@@ -225,8 +224,7 @@ namespace SupervisorService
                 { messageName, messageValue },
                 { "action", action }
             };
-            var task = PublishMessage(data);
-            return task;
+            return PublishMessage(data);
         }
 
         private async Task UpdateService(string url, ServiceController controller)
