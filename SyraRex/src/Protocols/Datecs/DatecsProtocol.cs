@@ -154,7 +154,7 @@ namespace SyraRex.Protocols.Datecs
         /// </summary>
         private bool IsSet(byte statusBits, byte errorCode)
         {
-            return ((int)(statusBits & errorCode) == (int)errorCode);
+            return ((statusBits & errorCode) == errorCode);
         }
 
         protected virtual void PrepareCommand(PrinterCommand command)
@@ -180,7 +180,7 @@ namespace SyraRex.Protocols.Datecs
             port.Write(command,0, command.Length);
             byte b = (byte)port.ReadByte();
 
-            while (b != (byte)END)
+            while (b != END)
             {
                 if (b == CONTINUE)
                 {
@@ -354,7 +354,7 @@ namespace SyraRex.Protocols.Datecs
         public bool isByteOn(byte[] status, int byteIndex, byte errorCode)
         {
             byte statusByte = status[byteIndex];
-            return (int)(statusByte & errorCode) == (int)errorCode;
+            return (statusByte & errorCode) == errorCode;
         }
 
         public virtual void ImportExport(double sum, string operatorId, string operatorPassword, string note)
