@@ -44,9 +44,7 @@ namespace SyraRex.Protocols.Daisy.Commands
             string docNumber = args["docNumber"].ToString();
 
             // Example: "1,pw,UNP\tR0,123,05-03-24 14:07\tFM1"; the groups are separated by tabs.
-            var input = $"{args["operatorId"]},{args["operatorPassword"]},{args["unp"]}{"\t"}R{reason},{docNumber},{docDateTime}{"\t"}{args["fmNumber"]}";
-
-            return input;
+            return $"{args["operatorId"]},{args["operatorPassword"]},{args["unp"]}{"\t"}R{reason},{docNumber},{docDateTime}{"\t"}{args["fmNumber"]}";
         }
 
         public override byte GetCode()

@@ -20,9 +20,7 @@ namespace SyraRex.Protocols.Datecs.Commands
         /// </summary>
         public override string GetData()
         {
-            string text = amount != null ? string.Format(CultureInfo.InvariantCulture, "{0:F2}", amount) : "";
-
-            return text;
+            return amount != null ? string.Format(CultureInfo.InvariantCulture, "{0:F2}", amount) : "";
         }
 
         /// <summary>

@@ -55,8 +55,7 @@ namespace SyraRex.Protocols.Datecs.Commands
 
             // For example, operator 1, password "0000", till "1" and unp "X" give "1,0000,1,X" on
             // a fiscal printer.
-            string data = string.Join(",", args.ToArray());
-            return data;
+            return string.Join(",", args.ToArray());
         }
 
         public override byte GetCode()

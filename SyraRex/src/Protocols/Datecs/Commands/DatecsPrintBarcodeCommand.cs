@@ -28,8 +28,7 @@ namespace SyraRex.Protocols.Datecs.Commands
         public override string GetData()
         {
             // Payload is "<device type code>;<data>", e.g. QR with "abc" gives "Q;abc".
-            var result = string.Format("{0};{1}", datecsBarcodeTypes[this.type], data);
-            return result;
+            return string.Format("{0};{1}", datecsBarcodeTypes[this.type], data);
         }
 
         public override byte GetCode() => 0x54;

@@ -103,8 +103,7 @@ namespace SyraRex.Protocols.Datecs.Commands
             }
             // Example: "Milk\tБ10.00*3;-6.00". InvariantCulture keeps '.' as the decimal point on
             // every system locale.
-            var output = title + "\t" + taxCd + string.Format(CultureInfo.InvariantCulture, "{0:F2}", price) + "*" + quantity.ToString() + discount;
-            return output;
+            return title + "\t" + taxCd + string.Format(CultureInfo.InvariantCulture, "{0:F2}", price) + "*" + quantity.ToString() + discount;
         }
 
         protected override void GetPublishDataCore(Dictionary<string, object> data)
