@@ -134,12 +134,12 @@ namespace SyraRex.Protocols.Datecs
 
             System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
 
-            foreach (ProtocolStatusInfo error in infos)
+            foreach (ProtocolStatusInfo info in infos)
             {
-                if (IsSet(statusBytes[error.ByteIndex], error.Code))
+                if (IsSet(statusBytes[info.ByteIndex], info.Code))
                 {
                     var culture = new System.Globalization.CultureInfo(locale);
-                    var translation = DorterelPrinter.Resources.GetString(error.Text, this.Name, culture);
+                    var translation = DorterelPrinter.Resources.GetString(info.Text, this.Name, culture);
                     list.Add(translation);
                 }
             }

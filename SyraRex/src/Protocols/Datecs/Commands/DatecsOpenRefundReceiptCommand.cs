@@ -27,24 +27,24 @@ namespace SyraRex.Protocols.Datecs.Commands
             var reason = args["reason"].ToString();
 
             // Non-fiscal printers use digit reason codes, and fiscal printers use letters.
-            var reasonLetters = new[] { "0", "1", "2" };
+            var reasonCodes = new[] { "0", "1", "2" };
 
             if (protocol.PrinterInfo.IsFiscalPrinter)
             {
-                reasonLetters = new[] { "E", "R", "T" };
+                reasonCodes = new[] { "E", "R", "T" };
             }
 
             if (reason == "accident")
             {
-                reason = reasonLetters[0];
+                reason = reasonCodes[0];
             }
             else if (reason == "cancel")
             {
-                reason = reasonLetters[1];
+                reason = reasonCodes[1];
             }
             else if (reason == "discount")
             {
-                reason = reasonLetters[2];
+                reason = reasonCodes[2];
             }
             else
             {
