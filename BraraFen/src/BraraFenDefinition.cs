@@ -9,7 +9,6 @@ using VideoOS.Platform.Client;
 using BraraFen.Connect;
 using BraraFen.ZenreMex;
 using BraraFen.Interfaces;
-using BraraFen.Server;
 using Message = VideoOS.Platform.Messaging.Message;
 using BraraFen.Client;
 using BraraFen.Background;

@@ -11,7 +11,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using BraraFen.Connect.IntegrationHelpers;
-using BraraFen.Connect.Migration;
 using BraraFen.Connect.Models;
 using BraraFen.Interfaces;
 using System.Windows;

@@ -10,7 +10,6 @@ using BraraFen.Connect;
 using BraraFen.Connect.IntegrationHelpers;
 using BraraFen.Connect.Models;
 using BraraFen.Interfaces;
-using BraraFen.Popups;
 using static Wamp.Client.WampClient;
 
 namespace BraraFen.UserControlls
