@@ -592,8 +592,8 @@ namespace BraraFen.Connect
             }
             else
             {
-                var temp = RegisteredDevices.Find(x => x.dirno == ele.dirno); // Remove the redundant device
-                RegisteredDevices.Remove(temp);
+                var replacedDevice = RegisteredDevices.Find(x => x.dirno == ele.dirno); // Remove the redundant device
+                RegisteredDevices.Remove(replacedDevice);
                 RegisteredDevices.Add(device); // Insert device into the registered device list
                 DbContext.Devices.Update(device); // Update device in the DB
                 // Only the replace path raises the event, and without a null check, so it throws
@@ -841,8 +841,8 @@ namespace BraraFen.Connect
             {
                 // Hangups go to the server for each dirno before the local list is cleared; a
                 // failing DeleteCalls leaves the list uncleared.
-                foreach (var key in ActiveCalls)
-                    Wamp.DeleteCalls(key.dirno);
+                foreach (var activeCall in ActiveCalls)
+                    Wamp.DeleteCalls(activeCall.dirno);
 
                 ActiveCalls.Clear();
                 OnActiveCallListValueChange?.Invoke(this, EventArgs.Empty);
@@ -1064,9 +1064,9 @@ namespace BraraFen.Connect
                     string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
                     string parentDirectory = Path.Combine(baseDirectory, "..");
 
-                    string mipPLuginsFolder = Path.Combine(parentDirectory, "MIPPlugins");
+                    string mipPluginsFolder = Path.Combine(parentDirectory, "MIPPlugins");
 
-                    string filePath = Path.Combine(mipPLuginsFolder, @"Selrevel Audio\Resources\Images\SelrevelLogo.ico");
+                    string filePath = Path.Combine(mipPluginsFolder, @"Selrevel Audio\Resources\Images\SelrevelLogo.ico");
                     // The icon path is built relative to the host base directory; if the file is
                     // missing the exception is swallowed and the default icon is used.
                     var uri = new Uri(filePath, UriKind.RelativeOrAbsolute);
@@ -1152,14 +1152,14 @@ namespace BraraFen.Connect
         //Update device list via WampElements
         private void UpdateDeviceState(Wamp.Client.WampClient.wamp_call_element call_Element)
         {
-            Device roDevice = RegisteredDevices.Where(x => x.dirno == call_Element.to_dirno).FirstOrDefault();
-            Device roDeviceCurrent = RegisteredDevices.Where(x => x.dirno == call_Element.to_dirno_current).FirstOrDefault();
+            Device toDevice = RegisteredDevices.Where(x => x.dirno == call_Element.to_dirno).FirstOrDefault();
+            Device toDeviceCurrent = RegisteredDevices.Where(x => x.dirno == call_Element.to_dirno_current).FirstOrDefault();
             Device fromDevice = RegisteredDevices.Where(x => x.dirno == call_Element.from_dirno).FirstOrDefault();
 
             // An ended call returns the device to "reachable"; any other state is copied as it is,
             // e.g. "ringing" or "in_call".
-            if (roDevice != null) RegisteredDevices.Where(x => x.dirno == call_Element.to_dirno).First().state = call_Element.state == "ended" ? "reachable" : call_Element.state;
-            if (roDeviceCurrent != null) RegisteredDevices.Where(x => x.dirno == call_Element.to_dirno_current).First().state = call_Element.state == "ended" ? "reachable" : call_Element.state;
+            if (toDevice != null) RegisteredDevices.Where(x => x.dirno == call_Element.to_dirno).First().state = call_Element.state == "ended" ? "reachable" : call_Element.state;
+            if (toDeviceCurrent != null) RegisteredDevices.Where(x => x.dirno == call_Element.to_dirno_current).First().state = call_Element.state == "ended" ? "reachable" : call_Element.state;
             if (fromDevice != null) RegisteredDevices.Where(x => x.dirno == call_Element.from_dirno).First().state = call_Element.state == "ended" ? "reachable" : call_Element.state;
             //Check if they are not null cause there is a posibility that a call can be initialized from a terminal thats not part of the device list and the device state wont update
             OnDeviceListChange?.Invoke(this, EventArgs.Empty);
