@@ -45,9 +45,9 @@ namespace BraraFen.Connect
             var fileName = "Configuration.db";
 
             string totalDbPath = Path.Combine(path, fileNameDir);
-            // getCatgeory is computed but never read; only totalDbPath decides where the database
+            // parentFolder is computed but never read; only totalDbPath decides where the database
             // file goes.
-            string getCatgeory = Path.GetDirectoryName(totalDbPath);
+            string parentFolder = Path.GetDirectoryName(totalDbPath);
             // CreateDirectory also succeeds when the folder exists, so this check only skips a
             // redundant call; the folder must exist before SQLite can create the file inside it.
             if (!Directory.Exists(totalDbPath))
