@@ -57,9 +57,8 @@ namespace BraraFen
                 {
                     _controler = controler;
                 }
-                catch (Exception e)
+                catch (Exception exe)
                 {
-                    Exception exe = e;
                     Task.Run(async () =>
                     {
                         await Controler.ErrorLogger.LogMessage(Connect.IntegrationHelpers.ErrorLogger.LogLevel.Error, exe.Message, exe);
