@@ -142,7 +142,7 @@ namespace BraraFen.Connect
 
                         _operator = new Operator(Environment.MachineName);
                         DbContext.Operators.Add(_operator);
-                        ((ConnectContext)DbContext).SaveChanges();
+                        DbContext.SaveChanges();
                     }
 
                     ResetConfiguration();
