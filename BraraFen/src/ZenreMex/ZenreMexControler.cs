@@ -131,10 +131,10 @@ namespace BraraFen.ZenreMex
             {
                 lock (_publicData)
                 {
-                    var activeCalls = _callElementList.Find(x => x.from_dirno.Equals(OperatorDirNo) && x.to_dirno.Equals("84"));
-                    if (_client != null && activeCalls != null)
+                    var activeCall = _callElementList.Find(x => x.from_dirno.Equals(OperatorDirNo) && x.to_dirno.Equals("84"));
+                    if (_client != null && activeCall != null)
                     {
-                        var zapMessage = _client.ZAP_HangUp(activeCalls.call_id);
+                        var zapMessage = _client.ZAP_HangUp(activeCall.call_id);
                         _client.SendMessage(zapMessage);
                     }
                 }
@@ -155,10 +155,10 @@ namespace BraraFen.ZenreMex
             {
                 lock (_publicData)
                 {
-                    var activeCalls = _callElementList.Find(x => x.from_dirno.Equals(dirno) || x.to_dirno.Equals(dirno));
-                    if (_client != null && activeCalls != null)
+                    var activeCall = _callElementList.Find(x => x.from_dirno.Equals(dirno) || x.to_dirno.Equals(dirno));
+                    if (_client != null && activeCall != null)
                     {
-                        var zapMessage = _client.ZAP_HangUp(activeCalls.call_id);
+                        var zapMessage = _client.ZAP_HangUp(activeCall.call_id);
                         _client.SendMessage(zapMessage);
                     }
                 }
@@ -1019,11 +1019,11 @@ namespace BraraFen.ZenreMex
                     var localApplicationDataPath = Environment.GetFolderPath(localApplicationData);
 
                     var errorLoggerDirectory = "Selrevel Call Handler";
-                    var errorLoggerFilePath = System.IO.Path.Combine(localApplicationDataPath, errorLoggerDirectory);
+                    var errorLoggerDirectoryPath = System.IO.Path.Combine(localApplicationDataPath, errorLoggerDirectory);
 
-                    // errorLoggerFilePath is already rooted, so Path.Combine returns it unchanged.
+                    // errorLoggerDirectoryPath is already rooted, so Path.Combine returns it unchanged.
                     // The log goes to that folder directly under LocalApplicationData.
-                    _errorLogger = new ErrorLogger(System.IO.Path.Combine(localApplicationDataPath, errorLoggerFilePath));
+                    _errorLogger = new ErrorLogger(System.IO.Path.Combine(localApplicationDataPath, errorLoggerDirectoryPath));
                 }
                 return _errorLogger;
             }
