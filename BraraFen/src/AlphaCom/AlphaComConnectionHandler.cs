@@ -18,7 +18,7 @@ namespace BraraFen.AlphaCom
         private CancellationTokenSource _cancellationTokenSource;
         private int _retryCount = 0;
         private readonly int _maxRetries = 5;
-        private readonly int _maxRetryCount = 10000;
+        private readonly int _maxRetryDelay = 10000;
 
         private AlphaComControler Controler
         {
@@ -99,10 +99,10 @@ namespace BraraFen.AlphaCom
                         MessageBox.Show($"Reconnection attempt {_retryCount} failed: {ex.Message}");
                 }
 
-                // _maxRetryCount caps the pause in milliseconds, not the attempts. Attempt 1 waits
+                // _maxRetryDelay caps the pause in milliseconds, not the attempts. Attempt 1 waits
                 // 2000 ms, 2 waits 4000, 3 waits 8000, and 4 onward are capped at 10000 instead of
                 // 16000.
-                int delay = Math.Min(_maxRetryCount, (int)Math.Pow(2, _retryCount) * 1000); // Exponential backoff
+                int delay = Math.Min(_maxRetryDelay, (int)Math.Pow(2, _retryCount) * 1000); // Exponential backoff
                 try
                 {
                     await Task.Delay(delay, cancellationToken);
