@@ -39,15 +39,15 @@ namespace BraraFen.AlphaCom.UserControls
                 _viewModel.Name = group.Name;
                 DataContext = _viewModel;
             }
-            string _opDirno = ControlerMaper.Controler.OperatorDirNo;
+            string operatorDirNo = ControlerMaper.Controler.OperatorDirNo;
             // Sends M with false as soon as the popup is created; Mute starts false in the view
             // model, so the two agree.
-            Task.Run(() => ControlerMaper.Controler.M_Key_Press(_opDirno, false));
+            Task.Run(() => ControlerMaper.Controler.M_Key_Press(operatorDirNo, false));
         }
         private void btnCloseGroupCallPopup_Click(object sender, RoutedEventArgs e)
         {
-            string _opDirno = ControlerMaper.Controler.OperatorDirNo;
-            ControlerMaper.Controler.C_Key_Press(_opDirno, true);
+            string operatorDirNo = ControlerMaper.Controler.OperatorDirNo;
+            ControlerMaper.Controler.C_Key_Press(operatorDirNo, true);
         }
         private void btn_M_MouseClick(object sender, RoutedEventArgs e)
         {
@@ -55,10 +55,10 @@ namespace BraraFen.AlphaCom.UserControls
             // shown on the button.
             _viewModel.Mute = !_viewModel.Mute;
 
-            string _opDirno = ControlerMaper.Controler.OperatorDirNo;
+            string operatorDirNo = ControlerMaper.Controler.OperatorDirNo;
             // Mute is read now, so each click sends the value it set.
             bool mute = _viewModel.Mute;
-            Task.Run(() => ControlerMaper.Controler.M_Key_Press(_opDirno, mute));
+            Task.Run(() => ControlerMaper.Controler.M_Key_Press(operatorDirNo, mute));
 
             DataContext = _viewModel;
         }

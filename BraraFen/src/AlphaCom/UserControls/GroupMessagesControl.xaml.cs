@@ -188,12 +188,12 @@ namespace BraraFen.AlphaCom.UserControls
                 DataContext = new GroupMessageViewModel(_group);
             }
 
-            Loaded += _window_Loaded;
+            Loaded += GroupMessagesControl_Loaded;
             Loaded += (s, e) => (DataContext as GroupMessageViewModel)?.Follow(true);
             Unloaded += (s, e) => (DataContext as GroupMessageViewModel)?.Follow(false);
         }
 
-        private void _window_Loaded(object sender, RoutedEventArgs e)
+        private void GroupMessagesControl_Loaded(object sender, RoutedEventArgs e)
         {
             // Selects the first message so a play click has something to send without a manual
             // choice.
@@ -209,9 +209,9 @@ namespace BraraFen.AlphaCom.UserControls
                 // AlphaComControler, and only for a group.
                 if (_group != null && ControlerMaper.Controler.PlatformName == "ALPHA COM")
                 {
-                    bool inf = (bool)RepeatCheckBox.IsChecked;
-                    int rep = 0;
-                    if (int.TryParse(RepeatNumberTextBox.Text, out rep))
+                    bool repeat = (bool)RepeatCheckBox.IsChecked;
+                    int repeatCount = 0;
+                    if (int.TryParse(RepeatNumberTextBox.Text, out repeatCount))
                     {
                         if (MessageComboBox.SelectedItem != null && MessageComboBox.SelectedItem is GroupMessage gm)
                         {
@@ -237,9 +237,9 @@ namespace BraraFen.AlphaCom.UserControls
             {
                 if (_group != null && ControlerMaper.Controler.PlatformName == "ALPHA COM")
                 {
-                    bool inf = (bool)RepeatCheckBox.IsChecked;
-                    int rep = 0;
-                    if (int.TryParse(RepeatNumberTextBox.Text, out rep))
+                    bool repeat = (bool)RepeatCheckBox.IsChecked;
+                    int repeatCount = 0;
+                    if (int.TryParse(RepeatNumberTextBox.Text, out repeatCount))
                     {
                         if (MessageComboBox.SelectedItem != null && MessageComboBox.SelectedItem is GroupMessage gm)
                         {
@@ -247,8 +247,8 @@ namespace BraraFen.AlphaCom.UserControls
                             // Infinite repeat overrides the typed count with 255, the same value
                             // InfiniteRepeat sets in the view model.
                             if (infChecked == true)
-                                rep = 255;
-                            ((AlphaComControler)ControlerMaper.Controler).MessageToGroup(_group, gm, true, inf, rep);
+                                repeatCount = 255;
+                            ((AlphaComControler)ControlerMaper.Controler).MessageToGroup(_group, gm, true, repeat, repeatCount);
                             //log
                             ((AlphaComControler)ControlerMaper.Controler).LogCall(
                                     new CallLog()
@@ -303,9 +303,9 @@ namespace BraraFen.AlphaCom.UserControls
 
                 GroupMessagesConfigurationWindow.Icon = BitmapFrame.Create(iconUri);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                MessageBox.Show(ex2.Message);
+                MessageBox.Show(ex.Message);
             }
 
             Window MessageList = GroupMessagesConfigurationWindow;
