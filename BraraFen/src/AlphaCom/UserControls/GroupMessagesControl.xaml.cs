@@ -308,8 +308,7 @@ namespace BraraFen.AlphaCom.UserControls
                 MessageBox.Show(ex.Message);
             }
 
-            Window MessageList = GroupMessagesConfigurationWindow;
-            MessageList.Show();
+            GroupMessagesConfigurationWindow.Show();
         }
     }
 }
