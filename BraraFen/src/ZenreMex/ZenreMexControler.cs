@@ -603,7 +603,7 @@ namespace BraraFen.ZenreMex
             TraceCallEvent("SIP_UpdateCallInformation event data: src:[" + src + "], dst:[" + dst + "], state:[" + state + "], id:[" + id + "]");
             try
             {
-                bool? dataChanged = false;
+                bool dataChanged = false;
                 lock (_publicData)
                 {
                     CallElement callElement = _callElementList.Find(ce => ce.call_id.Equals(id));
