@@ -99,7 +99,7 @@ namespace BraraFen.AlphaCom
                         MessageBox.Show($"Reconnection attempt {_retryCount} failed: {ex.Message}");
                 }
 
-                // _maxRetryDelay caps the pause in milliseconds, not the attempts. Attempt 1 waits
+                // _maxRetryDelay caps the pause in milliseconds. Attempt 1 waits
                 // 2000 ms, 2 waits 4000, 3 waits 8000, and 4 onward are capped at 10000 instead of
                 // 16000.
                 int delay = Math.Min(_maxRetryDelay, (int)Math.Pow(2, _retryCount) * 1000); // Exponential backoff
