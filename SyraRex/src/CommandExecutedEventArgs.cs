@@ -1,5 +1,4 @@
 using System;
-using PrintResources;
 using WampSharp.V2.Client;
 
 namespace SyraRex

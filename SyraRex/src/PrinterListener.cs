@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using CyroZa;
 using SyraRex.Jobs;
 using SyraRex.Protocols;
-using SyraRex.Model;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Library;

@@ -1,4 +1,3 @@
-using SyraRex.Exceptions;
 using SyraRex.Protocols.Datecs;
 using System;
 using System.IO.Ports;

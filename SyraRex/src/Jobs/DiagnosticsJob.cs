@@ -1,4 +1,3 @@
-using SyraRex.Exceptions;
 using SyraRex.Protocols;
 using SyraRex.Protocols.Daisy;
 using SyraRex.Protocols.Datecs;

@@ -1,5 +1,3 @@
-using SyraRex.lib;
-using SyraRex.lib.Utils;
 using Newtonsoft.Json;
 
 namespace SyraRex.Protocols.XDatecs.Commands

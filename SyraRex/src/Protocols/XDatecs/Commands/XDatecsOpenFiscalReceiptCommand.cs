@@ -1,5 +1,3 @@
-using SyraRex.lib;
-using SyraRex.lib.Utils;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 

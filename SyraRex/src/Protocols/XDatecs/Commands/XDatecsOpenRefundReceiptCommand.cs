@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using SyraRex.lib;
-using SyraRex.lib.Utils;
 using Newtonsoft.Json;
 
 namespace SyraRex.Protocols.XDatecs.Commands

@@ -1,7 +1,5 @@
 using System;
 using System.Globalization;
-using SyraRex.lib;
-using SyraRex.lib.Utils;
 using Newtonsoft.Json;
 
 namespace SyraRex.Protocols.XDatecs.Commands

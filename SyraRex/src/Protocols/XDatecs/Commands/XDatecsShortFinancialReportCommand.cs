@@ -1,6 +1,4 @@
 using System;
-using SyraRex.lib;
-using SyraRex.lib.Utils;
 using Newtonsoft.Json;
 
 namespace SyraRex.Protocols.XDatecs.Commands
