@@ -36,8 +36,8 @@ namespace SyraRex
         protected override Job CreateJobCore<TMessage>(string action, IWampFormatter<TMessage> formatter, IDictionary<string, TMessage> args)
         {
             // Result is not used by any case below.
-            bool discovered = printers.Find(diagnostics => Info.PortName == diagnostics.PortName) != null;
-            bool isSoft = false;
+            bool discovered = printers.Find(printer => Info.PortName == printer.PortName) != null;
+            bool skipLastStep = false;
 
             ReceiptInfo[] receipts = null;
 
@@ -53,13 +53,13 @@ namespace SyraRex
                     return new RawCommandJob(Info, commands);
                 case "record-purchase":
                     receipts = formatter.Deserialize< ReceiptInfo[]>(args["receipts"]);
-                    isSoft = formatter.Deserialize<bool>(args["skipLastStep"]);
-                    return new RecordPurchaseJob(Info, receipts, isSoft);
+                    skipLastStep = formatter.Deserialize<bool>(args["skipLastStep"]);
+                    return new RecordPurchaseJob(Info, receipts, skipLastStep);
                 case "cancel-purchase":
                     receipts = formatter.Deserialize<ReceiptInfo[]>(args["receipts"]);
-                    Dictionary<string, object> info = formatter.Deserialize<Dictionary<string, object>>(args["info"]);
-                    isSoft = formatter.Deserialize<bool>(args["skipLastStep"]);
-                    return new CancelPurchaseJob(Info, receipts, info, isSoft);
+                    Dictionary<string, object> cancelInfo = formatter.Deserialize<Dictionary<string, object>>(args["info"]);
+                    skipLastStep = formatter.Deserialize<bool>(args["skipLastStep"]);
+                    return new CancelPurchaseJob(Info, receipts, cancelInfo, skipLastStep);
                 case "import-export":
                     double sum = formatter.Deserialize<double>(args["sum"]);
                     string operatorId = formatter.Deserialize<string>(args["operatorId"]);
