@@ -7,7 +7,6 @@ using SyraRex.Protocols.Tremol;
 using SyraRex.Protocols.XDatecs;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace SyraRex.Jobs
 {
@@ -54,7 +53,7 @@ namespace SyraRex.Jobs
             var allowedProtocols = PrintConfig.CurrentConfig.AllowedProtocols;
             if (allowedProtocols.Count == 0)
             {
-                return all.Values.Cast<IPrinterProtocol>();
+                return all.Values;
             }
             foreach (var protocol in allowedProtocols)
             {
