@@ -176,12 +176,12 @@ namespace BraraFen.UserControlls
                     // The icon path is resolved from the host base directory, one level up, then
                     // into MIPPlugins. If the file is missing, BitmapFrame.Create throws and the
                     // catch below logs it.
-                    var assemblyLocation = AppDomain.CurrentDomain.BaseDirectory;
-                    var path2 = Path.Combine(assemblyLocation, "..");
-                    var path3 = Path.Combine(path2, "MIPPlugins");
-                    var path4 = Path.Combine(path3, @"Selrevel Audio\Resources\Images\SelrevelLogo.ico");
+                    var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                    var parentDirectory = Path.Combine(baseDirectory, "..");
+                    var pluginsDirectory = Path.Combine(parentDirectory, "MIPPlugins");
+                    var iconPath = Path.Combine(pluginsDirectory, @"Selrevel Audio\Resources\Images\SelrevelLogo.ico");
 
-                    var configUri = new Uri(path4, UriKind.RelativeOrAbsolute);
+                    var iconUri = new Uri(iconPath, UriKind.RelativeOrAbsolute);
 
                     _configurationWindow = new Window
                     {
@@ -189,7 +189,7 @@ namespace BraraFen.UserControlls
                         Height = 370,
                         Padding = new Thickness(10),
                         Title = "Call Handler Settings",
-                        Icon = BitmapFrame.Create(configUri),
+                        Icon = BitmapFrame.Create(iconUri),
                         BorderThickness = new Thickness(1, 0, 1, 1),
                         BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFD600")),
                         WindowStartupLocation = WindowStartupLocation.CenterScreen
