@@ -64,14 +64,14 @@ namespace BraraFen.UserControlls
          
             if(msg is GroupMessage)
             {
-                GroupMessage _msg = msg as GroupMessage;
-                if(_msg.GroupNo != null)
+                GroupMessage groupMessage = msg as GroupMessage;
+                if(groupMessage.GroupNo != null)
                 {
-                    Group gr = GroupCollection.Where(x=>x.GroupNo == _msg.GroupNo).FirstOrDefault();
+                    Group group = GroupCollection.Where(x=>x.GroupNo == groupMessage.GroupNo).FirstOrDefault();
                    
-                    if (gr != null)
+                    if (group != null)
                     {
-                        gr.BrodcastedMessageName = _msg.Name;
+                        group.BrodcastedMessageName = groupMessage.Name;
                         this.DataContext = GroupCollection.OrderBy(g => g.GroupNo).ToList();
                     }
                     
@@ -229,7 +229,7 @@ namespace BraraFen.UserControlls
         /// <param name="e"></param>
         private void Button_InitiateGroupCall_Click(object sender, RoutedEventArgs e)
         {
-            AlphaCom.AlphaNetSLL drk = new AlphaCom.AlphaNetSLL();
+            AlphaCom.AlphaNetSLL sll = new AlphaCom.AlphaNetSLL();
             Group group = (sender as Button).DataContext as Group;
             if(group != null)
             {
@@ -251,10 +251,10 @@ namespace BraraFen.UserControlls
         private void Button_MessageToGroup(object sender, RoutedEventArgs e)
         {
 
-            Group grupa = (sender as Button).DataContext as Group;
-            if (grupa != null)
+            Group group = (sender as Button).DataContext as Group;
+            if (group != null)
             {
-                ((AlphaCom.AlphaComControler)ControlerMaper.Controler).OpenGroupMessageWindow(grupa);
+                ((AlphaCom.AlphaComControler)ControlerMaper.Controler).OpenGroupMessageWindow(group);
             }
 
         }
