@@ -236,10 +236,10 @@ namespace BraraFen.UserControlls
         /// Walks the whole item tree depth-first and collects only camera items that are not
         /// folders.
         /// </summary>
-        public List<Item> Getchilldren(List<Item> oItem)
+        public List<Item> Getchilldren(List<Item> items)
         {
             List<Item> returnList = new List<Item>();
-            foreach (Item childItem in oItem)
+            foreach (Item childItem in items)
             {
                 if (childItem.FQID.Kind == Kind.Camera && childItem.FQID.FolderType == FolderType.No)
                     returnList.Add(childItem);
