@@ -62,7 +62,7 @@ namespace BraraFen.UserControlls
             activeCallVM = new ActiveCallVM(controler);
             this.DataContext = activeCallVM;
         }
-        int count = 0;
+        int cameraIndex = 0;
         IControler controler = ControlerMaper.Controler;
         ActiveCallVM activeCallVM = null;
 
@@ -155,12 +155,12 @@ namespace BraraFen.UserControlls
                 if (DeviceInActiveCall?.Cameras != null && DeviceInActiveCall.Cameras.Count > 0)
                 {
                     // Advances to the next camera and wraps to 0 past the end; e.g. with 3 cameras
-                    // the index goes 1, 2, 0, 1. The counter is shared across calls, so a new
+                    // the index goes 1, 2, 0, 1. The index is shared across calls, so a new
                     // caller starts wherever the last one stopped.
-                    count++;
-                    if (!(count < DeviceInActiveCall.Cameras.Count)) count = 0;
+                    cameraIndex++;
+                    if (!(cameraIndex < DeviceInActiveCall.Cameras.Count)) cameraIndex = 0;
 
-                    controler.OnManualVideoFeedChange?.Invoke(this, DeviceInActiveCall.Cameras.ToList()[count].FQID);
+                    controler.OnManualVideoFeedChange?.Invoke(this, DeviceInActiveCall.Cameras.ToList()[cameraIndex].FQID);
                 }
 
             }), System.Windows.Threading.DispatcherPriority.Input);

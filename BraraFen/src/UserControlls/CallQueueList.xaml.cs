@@ -38,7 +38,7 @@ namespace BraraFen.UserControlls
             controler.OnCallQueueListValueChange += this.HandleCallQueueListChange;
             this.DataContext = callQueueVM;
         }
-        int count = 0;
+        int cameraIndex = 0;
         IControler controler = ControlerMaper.Controler;
         CallQueueVM callQueueVM = new CallQueueVM();
 
@@ -96,10 +96,10 @@ namespace BraraFen.UserControlls
                 if (queuedDevice?.Cameras != null && queuedDevice.Cameras.Count > 0)
                 {
                     // Advances to the next camera and wraps to 0 past the end.
-                    count++;
-                    if (!(count < queuedDevice.Cameras.Count)) count = 0;
+                    cameraIndex++;
+                    if (!(cameraIndex < queuedDevice.Cameras.Count)) cameraIndex = 0;
 
-                    controler.OnManualVideoFeedChange?.Invoke(this, queuedDevice.Cameras.ToList()[count].FQID);
+                    controler.OnManualVideoFeedChange?.Invoke(this, queuedDevice.Cameras.ToList()[cameraIndex].FQID);
                 }
 
             }), System.Windows.Threading.DispatcherPriority.Input);
