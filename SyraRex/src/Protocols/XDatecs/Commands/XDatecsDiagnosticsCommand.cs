@@ -34,35 +34,35 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			// also counts the tab that follows the name, so the name takes whatever length is
 			// left.
 			var rawLen = (response.Length - 50);
-			var str1 = System.Text.Encoding.ASCII.GetString(response, index, rawLen);
+			var name = System.Text.Encoding.ASCII.GetString(response, index, rawLen);
 			// The reply starts with its error code field, which goes before the name.
-			var nameStart = str1.IndexOf('\t');
-			errCode = str1.Substring(0, nameStart);
-			str1 = str1.Substring(nameStart + 1);
+			var nameStart = name.IndexOf('\t');
+			errCode = name.Substring(0, nameStart);
+			name = name.Substring(nameStart + 1);
 			index += rawLen;
 			index++; // skip the tab character
-			var str2 = System.Text.Encoding.ASCII.GetString(response, index, 4);
+			var fwRev = System.Text.Encoding.ASCII.GetString(response, index, 4);
 			index += 4;
 			index++; // skip the tab character
-			var str3 = System.Text.Encoding.ASCII.GetString(response, index, 7);
+			var fwDate = System.Text.Encoding.ASCII.GetString(response, index, 7);
 			index += 7;
 			index++; // skip the tab character
-			var str4 = System.Text.Encoding.ASCII.GetString(response, index, 4);
+			var fwTime = System.Text.Encoding.ASCII.GetString(response, index, 4);
 			index += 4;
 			index++; // skip the tab character
-			var str5 = System.Text.Encoding.ASCII.GetString(response, index, 4);
+			var chk = System.Text.Encoding.ASCII.GetString(response, index, 4);
 			index += 4;
 			index++; // skip the tab character
-			var str6 = System.Text.Encoding.ASCII.GetString(response, index, 8);
+			var sw = System.Text.Encoding.ASCII.GetString(response, index, 8);
 			index += 8;
 			index++; // skip the tab character
-			var str7 = System.Text.Encoding.ASCII.GetString(response, index, 8);
+			var ser = System.Text.Encoding.ASCII.GetString(response, index, 8);
 			index += 8;
 			index++; // skip the tab character
-			var str8 = System.Text.Encoding.ASCII.GetString(response, index, 8);
-			// Note that str8 goes to fm and str7 goes to ser, following the constructor's parameter
-			// order.
-			Result = new XDatecsDiagnostics(errCode, str1, str2, str3, str4, str5, str6, str8, str7, System.Text.Encoding.ASCII.GetString(response));
+			var fm = System.Text.Encoding.ASCII.GetString(response, index, 8);
+			// Note that fm is passed before ser, following the constructor's parameter order,
+			// although ser is read first.
+			Result = new XDatecsDiagnostics(errCode, name, fwRev, fwDate, fwTime, chk, sw, fm, ser, System.Text.Encoding.ASCII.GetString(response));
 			ShouldPublishResults = publish;
 			OnProgress(this);
 
