@@ -29,11 +29,11 @@ namespace SyraRex.Protocols.Tremol.Commands
         {
             // The amount always uses two decimals and a '.' separator. For example, 12.5 becomes
             // "12.50".
-            string formatHelper = string.Format(CultureInfo.InvariantCulture, "{0:F2}", amount);
+            string formattedAmount = string.Format(CultureInfo.InvariantCulture, "{0:F2}", amount);
 
-            int item1 = 0; int item2 = 1;
+            int paymentType = 0; int printAvailability = 1;
 
-            string data = string.Format("{0};{1};{2};{3}${4}", operatorId, operatorPassword, item1, formatHelper, item2);
+            string data = string.Format("{0};{1};{2};{3}${4}", operatorId, operatorPassword, paymentType, formattedAmount, printAvailability);
             
             // The note field is only added when the note is not empty, so the frame ends after the
             // amount when there is no note.
