@@ -229,8 +229,8 @@ namespace SyraRex.Protocols.XDatecs
 
         public override void Sale(Receipt receipt)
         {
-            bool same = false;
-            var command = new XDatecsRecordSaleCommand(this, receipt, same);
+            bool displayOnFiscalDevice = false;
+            var command = new XDatecsRecordSaleCommand(this, receipt, displayOnFiscalDevice);
             this.SendCommand(command);
         }
 

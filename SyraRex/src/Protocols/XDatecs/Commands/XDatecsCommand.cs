@@ -164,20 +164,20 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			frameCrc += n;
 
 			// Determine where is the end
-			var responseIndex = Array.IndexOf(rawResponse, (byte)0x04) - 10;
+			var bodyLength = Array.IndexOf(rawResponse, (byte)0x04) - 10;
 
 			// Read the message itself
-			rawResponseBody = new byte[responseIndex];
-			Array.Copy(rawResponse, 10, rawResponseBody, 0, responseIndex);
+			rawResponseBody = new byte[bodyLength];
+			Array.Copy(rawResponse, 10, rawResponseBody, 0, bodyLength);
 
 			// Add the message bytes to the checksum
-			for (int i = 10; i < (10 + responseIndex); i++)
+			for (int i = 10; i < (10 + bodyLength); i++)
 			{
 				n = rawResponse[i];
 				frameCrc += n;
 			}
 
-			var indexOfEnd = 10 + responseIndex;
+			var indexOfEnd = 10 + bodyLength;
 
 			/* Sprawdzenie znaku klucza eot */
 			n = rawResponse[indexOfEnd]; // bajt klucza eot
