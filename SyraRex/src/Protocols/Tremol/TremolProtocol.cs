@@ -238,9 +238,7 @@ namespace SyraRex.Protocols.Tremol
             SendCommand(cmd);
 
             // The device text must match "dd-MM-yyyy HH:mm" exactly, or ParseExact throws.
-            var dateTime = DateTime.ParseExact(cmd.TextResponse, "dd-MM-yyyy HH:mm", new System.Globalization.DateTimeFormatInfo());
-
-            return dateTime;
+            return DateTime.ParseExact(cmd.TextResponse, "dd-MM-yyyy HH:mm", new System.Globalization.DateTimeFormatInfo());
         }
 
         public override void PrintText(string text, bool isFiscalText)

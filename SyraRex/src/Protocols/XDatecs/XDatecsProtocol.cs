@@ -324,8 +324,7 @@ namespace SyraRex.Protocols.XDatecs
         /// </summary>
         public bool isByteOn(byte[] status, int byteIndex, byte errorCode) {
           byte currentByte = status[byteIndex];
-          bool isByteOn = (currentByte & errorCode) == errorCode;
-          return isByteOn;
+          return (currentByte & errorCode) == errorCode;
         }
 
         public override void ImportExport(double sum, string operatorId, string operatorPassword, string note)
@@ -496,9 +495,7 @@ namespace SyraRex.Protocols.XDatecs
         /// </summary>
         public override PrinterCommand CreateRawCommand(RawCommandData data)
         {
-            var command = new XDatecsRawCommand(this, data.Code, data.Text);
-
-            return command;
+            return new XDatecsRawCommand(this, data.Code, data.Text);
         }
 
         /// <summary>

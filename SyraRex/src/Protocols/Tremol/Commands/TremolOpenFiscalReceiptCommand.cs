@@ -28,9 +28,7 @@ namespace SyraRex.Protocols.Tremol.Commands
             int receiptType = 1;
             int printVAT = 0;
             // Sends "operator;password;0;1;0$unp". The unp follows a '$' instead of a ';'.
-            string data = string.Format("{0};{1};{2};{3};{4}${5}", operatorNumber, operatorPassword, saleType, receiptType, printVAT, unp);
-
-            return data;
+            return string.Format("{0};{1};{2};{3};{4}${5}", operatorNumber, operatorPassword, saleType, receiptType, printVAT, unp);
         }
 
         protected override string DeserializeMessageCore(string textResponse)

@@ -22,9 +22,7 @@ namespace SyraRex.Protocols.Tremol.Commands
         public override string GetData()
         {
             // Sends, for example, "1;0000;0;0". The last two fixed fields are always zero.
-            string data = string.Join(";", operatorId, operatorPassword, 0, 0); // no value, no electronic copy
-
-            return data;
+            return string.Join(";", operatorId, operatorPassword, 0, 0); // no value, no electronic copy
         }
 
         public override byte GetCode()

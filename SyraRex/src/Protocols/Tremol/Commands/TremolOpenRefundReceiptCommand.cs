@@ -49,10 +49,8 @@ namespace SyraRex.Protocols.Tremol.Commands
                 throw new InvalidOperationException("Invalid refund reason: " + refundReasonPrinter);
             }
 
-            string data = string.Join(";",
+            return string.Join(";",
                 args["operatorId"], args["operatorPassword"].ToString(), 1, 1, "@", refundReasonPrinter, args["docNumber"], formattedDate, args["fmNumber"], args["unp"]);
-
-            return data;
         }
 
         public override byte GetCode()

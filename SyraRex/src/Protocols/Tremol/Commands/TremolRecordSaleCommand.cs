@@ -64,9 +64,7 @@ namespace SyraRex.Protocols.Tremol.Commands
             }
 
             //rec command: Name;Tax;Price*Quantity:SubtotalValueToAddOrSubtract
-            string recCommand = string.Format(CultureInfo.InvariantCulture, "{0};{1};{2:F2}*{3}{4}", itemName, taxCharCode, item.Price, item.Quantity, subtotalModifier);
-
-            return recCommand;
+            return string.Format(CultureInfo.InvariantCulture, "{0};{1};{2:F2}*{3}{4}", itemName, taxCharCode, item.Price, item.Quantity, subtotalModifier);
         }
 
         public override byte GetCode()

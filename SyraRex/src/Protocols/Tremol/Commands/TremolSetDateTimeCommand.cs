@@ -23,9 +23,7 @@ namespace SyraRex.Protocols.Tremol.Commands
         public override string GetData()
         {
             //format date and time as dd-MM-yy HH:mm:ss;
-            string formattedDate = dateTime.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
-
-            return formattedDate;
+            return dateTime.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
         public override byte GetCode()

@@ -29,8 +29,7 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			}
 			// A null amount leaves the amount field empty, and only the direction is sent.
 			var formattedAmount = sum != null ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", sum) : "";
-			var serialized = direction + "\t" + formattedAmount + "\t";
-			return serialized;
+			return direction + "\t" + formattedAmount + "\t";
 		}
 
 		public override byte GetCode()

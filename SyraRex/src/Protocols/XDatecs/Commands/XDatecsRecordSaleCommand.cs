@@ -70,8 +70,7 @@ namespace SyraRex.Protocols.XDatecs.Commands
 
             // Quantity is an int but is sent with three decimals, so 2 becomes "2.000". The
             // trailing "0\t" follows the modifier fields.
-            string argSerialized = title + "\t" + taxCd.ToString() + "\t" + string.Format(CultureInfo.InvariantCulture, "{0:F2}", price) + "\t" + string.Format(CultureInfo.InvariantCulture, "{0:F3}", quantity) + "\t" + modifier + "0\t";
-			return argSerialized;
+            return title + "\t" + taxCd.ToString() + "\t" + string.Format(CultureInfo.InvariantCulture, "{0:F2}", price) + "\t" + string.Format(CultureInfo.InvariantCulture, "{0:F3}", quantity) + "\t" + modifier + "0\t";
 		}
 
 
