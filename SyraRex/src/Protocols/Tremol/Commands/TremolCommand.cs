@@ -39,7 +39,7 @@ namespace SyraRex.Protocols.Tremol.Commands
             uint dataLength = (uint)data.Length;
 
             //Len + Data + AL + ETB
-            uint len = 32 + (uint)dataLength + 2 + 1;
+            uint len = 32 + dataLength + 2 + 1;
 
             uint seq = GetSequenceNumber();
             byte cmd = GetCode();
@@ -57,7 +57,7 @@ namespace SyraRex.Protocols.Tremol.Commands
             //the rest of the 32 is a constant, so we count only the length and sum it up
             frame[1] = (byte)len; //len
             frame[2] = (byte)seq; //seq
-            frame[3] = (byte)cmd; //cmd
+            frame[3] = cmd; //cmd
 
             //Data
             uint dataStart = 4;
