@@ -41,11 +41,11 @@ namespace SyraRex.Protocols.Tremol.Commands
                 // modMode is always "abs", so the ',' branch is never taken.
                 if (modMode == "abs")
                 {
-                    subtotalModifier = string.Format(CultureInfo.InvariantCulture, ":{0:F2}", modAmount); ;
+                    subtotalModifier = string.Format(CultureInfo.InvariantCulture, ":{0:F2}", modAmount);
                 }
                 else
                 {
-                    subtotalModifier = string.Format(CultureInfo.InvariantCulture, ",{0:F2}", modAmount); ;
+                    subtotalModifier = string.Format(CultureInfo.InvariantCulture, ",{0:F2}", modAmount);
                 }
             }
 
