@@ -52,7 +52,7 @@ namespace SyraRex.Protocols.Tremol.Commands
             // bytes and END. For example, 5 data bytes give 11.
             byte[] frame = new byte[totalFrameLength - 32];
 
-            frame[0] = 0x02; //STX
+            frame[0] = START; //STX
 
             //the rest of the 32 is a constant, so we count only the length and sum it up
             frame[1] = (byte)len; //len
@@ -79,14 +79,14 @@ namespace SyraRex.Protocols.Tremol.Commands
 
             // A 7-byte reply that starts with 0x06 is a status/error reply. Its status bytes are
             // at index 2 and 3.
-            if (rawResponse.Length == 7 && rawResponse[0] == 0x06 && rawResponse[rawResponse.Length - 1] == 0x0A)
+            if (rawResponse.Length == 7 && rawResponse[0] == 0x06 && rawResponse[rawResponse.Length - 1] == END)
             {
                 //it's a status response - STX STAT ERR ETX --error response
                 VerifyStatus(new [] { rawResponse[2], rawResponse[3] });
                 
                 DeserializeError(rawResponse);
             }
-            else if (rawResponse[0] == 0x02 && rawResponse[rawResponse.Length - 1] == 0x0A)
+            else if (rawResponse[0] == START && rawResponse[rawResponse.Length - 1] == END)
             {
                 TextResponse = DeserializeMessage(rawResponse);
                 
