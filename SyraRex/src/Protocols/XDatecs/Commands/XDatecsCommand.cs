@@ -118,8 +118,6 @@ namespace SyraRex.Protocols.XDatecs.Commands
 		/// </summary>
 		public override byte[] DeserializeResponse(byte[] rawResponse)
 		{
-			var frameLength = rawResponse.Length;
-
 			int frameSoh = 0; /* Received start character (1 byte SOH) */
 			int frameLen = 0; /* Dlugosc otrzymanej ramki */
 			int frameCrc = 0; /* Otrzymana wartosc kontrolna */
@@ -128,7 +126,7 @@ namespace SyraRex.Protocols.XDatecs.Commands
 			byte[] statusBytes = null;
 
 			// Validate the response and interpret the status bytes
-			frameSoh = rawResponse[frameLength - frameLength]; /* Sprawdzenie znaku 1 bajt SOH */
+			frameSoh = rawResponse[0]; /* Sprawdzenie znaku 1 bajt SOH */
 			if (frameSoh != 0x01)
 				throw new Exception("Invalid data received, expected 0x01, got 0x" + frameSoh.ToString("X2"));
 
